@@ -1,0 +1,14 @@
+using System.ComponentModel.Design;
+using System.Collections;
+
+namespace Elrevia.Data.Web {
+	/// <summary>
+	/// Designer for DBWebNavExtender that leaves the property list as the base filter gives it.
+	/// </summary>
+	public class DBWebNavExtenderDesigner : ComponentDesigner {
+        protected override void PreFilterProperties(IDictionary properties) {
+            base.PreFilterProperties(properties);
+
+        }
+	}
+}

@@ -5,8 +5,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Collections.Specialized;
-using Elrevia.Data.Design;
-using Elrevia.Data.Common;
 
 namespace Elrevia.Data.Web{
   /// <summary>
@@ -84,7 +82,7 @@ namespace Elrevia.Data.Web{
     DefaultValue(null), 
     LocalizableCategory("DBWebControl"),
     LocalizableDescription("TableName"),
-    Editor(typeof(Elrevia.Data.Design.TableNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))
+    Editor(typeof(Elrevia.Data.Web.TableNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))
     ]
     public string TableName {
       get{ return IColumnLink.TableName; }
@@ -106,7 +104,7 @@ namespace Elrevia.Data.Web{
     DefaultValue(null), 
     LocalizableCategory("DBWebControl"), 
     LocalizableDescription("ColumnName"),
-	Editor(typeof(Elrevia.Data.Design.ColumnNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))
+	Editor(typeof(Elrevia.Data.Web.ColumnNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))
     ]
     public string ColumnName {
       get{ return IColumnLink.ColumnName; }
@@ -117,7 +115,7 @@ namespace Elrevia.Data.Web{
     DefaultValue(null), 
     LocalizableCategory("DBWebControl"),
     LocalizableDescription("LookupTableName"),
-    Editor(typeof(Elrevia.Data.Design.TableNamePropEditor),
+    Editor(typeof(Elrevia.Data.Web.TableNamePropEditor),
 			typeof(System.Drawing.Design.UITypeEditor))
     ]
     public string LookupTableName {
@@ -129,7 +127,7 @@ namespace Elrevia.Data.Web{
     DefaultValue(null), 
     LocalizableCategory("DBWebControl"),
     LocalizableDescription("DataTextField"),
-    Editor(typeof(Elrevia.Data.Design.LookupColumnNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))]
+    Editor(typeof(Elrevia.Data.Web.LookupColumnNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))]
     public override string DataTextField {
       get {return IColumnLink.DataTextField;}
       set {
@@ -144,7 +142,7 @@ namespace Elrevia.Data.Web{
     DefaultValue(null), 
     LocalizableCategory("DBWebControl"),
     LocalizableDescription("DataValueField"), 
-	Editor(typeof(Elrevia.Data.Design.LookupColumnNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))
+	Editor(typeof(Elrevia.Data.Web.LookupColumnNamePropEditor),typeof(System.Drawing.Design.UITypeEditor))
     ]
     public override string DataValueField {
       get {return IColumnLink.DataValueField;}

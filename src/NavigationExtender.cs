@@ -13,8 +13,6 @@ using System.Drawing.Design;
 using System.Drawing.Imaging;
 using System.Security;
 
-using Elrevia.Data.Provider;
-using Elrevia.Data.Schema;
 
 namespace Elrevia.Data.Web
 {

@@ -2013,7 +2013,8 @@ namespace Elrevia.Data.Web
 			{
 				case ClientAction.ecaPrevious :
 					page.Session[TableName + "_LastButtonSelected"] = "Prev";
-					this.FCurrentRowHolder--;
+					// Prev on the first row stays there instead of wrapping to the last.
+					this.FCurrentRowHolder = Math.Max(this.FCurrentRowHolder - 1, 0);
 					iDirection = -1;
 
 					bNewRow = true;
@@ -2021,7 +2022,7 @@ namespace Elrevia.Data.Web
 
 				case ClientAction.ecaNext :
 					page.Session[TableName + "_LastButtonSelected"] = "Next";
-					this.FCurrentRowHolder++;
+					this.FCurrentRowHolder = Math.Min(this.FCurrentRowHolder + 1, Math.Max(ARowCount - 1, 0));
 					// has to always be true so we don't leave the view before firing the event
 					bNewRow = true; 
 					break;
@@ -2175,7 +2176,8 @@ namespace Elrevia.Data.Web
 				{
 					clientAction = ClientAction.ecaCancel;
 				}
-				clientAction = ClientAction.ecaDelete;
+				if (clientAction != ClientAction.ecaCancel)
+					clientAction = ClientAction.ecaDelete;
 			}
 			else if (ClassUtils.PostCollectionHasValue( postCollection, TableName, "Insert"))
 			{
@@ -2187,7 +2189,8 @@ namespace Elrevia.Data.Web
 				{
 					clientAction = ClientAction.ecaCancel;
 				}
-				clientAction = ClientAction.ecaInsert;
+				if (clientAction != ClientAction.ecaCancel)
+					clientAction = ClientAction.ecaInsert;
 				bNewRow = true;
 			}
 			else if (ClassUtils.PostCollectionHasValue( postCollection, TableName, "Undo"))
@@ -2215,7 +2218,8 @@ namespace Elrevia.Data.Web
 				{
 					clientAction = ClientAction.ecaCancel;
 				}
-				clientAction = ClientAction.ecaDeleteRow;
+				if (clientAction != ClientAction.ecaCancel)
+					clientAction = ClientAction.ecaDeleteRow;
 				RowToSet = Convert.ToInt32(postCollection[TableName + ":_DeleteRow"]); 
 			}
 			return clientAction;
@@ -2650,7 +2654,7 @@ namespace Elrevia.Data.Web
 			{
 				for (int i = 0; i < 2000; i++) // right now limited to 2000 columns
 				{
-					if (sKey.EndsWith(FAspGridId + Convert.ToString(i)))
+					if (sKey.EndsWith(FAspGridId + Convert.ToString(i)) || sKey.EndsWith(FAspGridId + i.ToString("00")))
 					{
 						//when a grid has auto-generate columns = true, ecValue, key and ecType aren't rendered
 						//skip the readonly ones until we feel we've found a column that was rendered
@@ -2746,7 +2750,7 @@ namespace Elrevia.Data.Web
 				object pushButtonCount = page.Session[ gridId + "_GridPushButtonCount"];
 				if (pushButtonCount != null)
 				{
-					string sIdx = sKey.Substring(sKey.LastIndexOf(":_ctl") + ":_ctl".Length );
+					string sIdx = sKey.Substring(sKey.LastIndexOf(FAspGridId) + FAspGridId.Length );
 					iCurrentIndex = Convert.ToInt32(sIdx);
 					return Convert.ToInt32(pushButtonCount);
 				}

@@ -1,0 +1,27 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeFile="Default.aspx.cs" Inherits="CustomersPage" %>
+<%@ Register TagPrefix="elr" Namespace="Elrevia.Data.Web" Assembly="Elrevia.Data.Web" %>
+<html>
+<head><title>Customers</title></head>
+<body>
+<form id="form1" runat="server">
+<h2>Customer</h2>
+<elr:DBWebNavigator ID="CustomersNavigator" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" />
+<asp:Button ID="NextButton" runat="server" Text="Next customer" /> <asp:Button ID="PrevButton" runat="server" Text="Previous customer" />
+Find: <asp:TextBox ID="FindBox" runat="server" /> <asp:Button ID="FindButton" runat="server" Text="Find" />
+<table>
+<tr><td>Name</td><td><elr:DBWebTextBox ID="NameBox" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Name" /></td></tr>
+<tr><td>Id</td><td><elr:DBWebLabel ID="IdLabel" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="CustomerID" /></td></tr>
+<tr><td>Notes</td><td><elr:DBWebMemo ID="NotesMemo" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Notes" /></td></tr>
+<tr><td colspan="2"><elr:DBWebLabeledTextBox ID="CityLabeled" runat="server" Caption="City" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="City" /></td></tr>
+<tr><td>Active</td><td><elr:DBWebCheckBox ID="ActiveBox" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Active" /></td></tr>
+<tr><td>Since</td><td><elr:DBWebCalendar ID="SinceCalendar" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Since" /></td></tr>
+<tr><td>Country</td><td><elr:DBWebDropDownList ID="CountryDropDown" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="CountryID" LookupTableName="Countries" DataTextField="CountryName" DataValueField="CountryID" /></td></tr>
+<tr><td>Ships to</td><td><elr:DBWebListBox ID="ShipCountryList" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="ShipCountryID" LookupTableName="Countries" DataTextField="CountryName" DataValueField="CountryID" /></td></tr>
+<tr><td>Bills to</td><td><elr:DBWebRadioButtonList ID="BillCountryRadios" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="BillCountryID" LookupTableName="Countries" DataTextField="CountryName" DataValueField="CountryID" /></td></tr>
+</table>
+<h2>Orders</h2>
+<elr:DBWebNavigator ID="OrdersNavigator" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" />
+<elr:DBWebGrid ID="OrdersGrid" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" AllowPaging="true" PageSize="3" />
+</form>
+</body>
+</html>

@@ -21,7 +21,14 @@ Find: <asp:TextBox ID="FindBox" runat="server" /> <asp:Button ID="FindButton" ru
 </table>
 <h2>Orders</h2>
 <elr:DBWebNavigator ID="OrdersNavigator" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" />
-<elr:DBWebGrid ID="OrdersGrid" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" AllowPaging="true" PageSize="3" />
+<elr:DBWebGrid ID="OrdersGrid" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" AllowPaging="true" PageSize="3">
+<Columns>
+<asp:ButtonColumn CommandName="Select" Text="Select" />
+<asp:ButtonColumn CommandName="Delete" Text="Delete" />
+<asp:EditCommandColumn EditText="Edit" UpdateText="Update" CancelText="Cancel" />
+</Columns>
+</elr:DBWebGrid>
+<asp:Label ID="ErrorsLabel" runat="server" ForeColor="Red" EnableViewState="false" />
 </form>
 </body>
 </html>

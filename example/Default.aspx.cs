@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.Data;
 using System.Web.UI;
 using Elrevia.Data.Web;
 
@@ -21,6 +22,14 @@ public partial class CustomersPage : Page
 	{
 		this.DBWebDataSource1 = new DBWebDataSource();
 		this.DBWebDataSource1.XMLFileName = "Customers.xml";
+		this.DBWebDataSource1.OnApplyChanges += new WebControlEvent(this.DBWebDataSource1_OnApplyChanges);
+		this.DBWebDataSource1.OnError += new OnErrorEvent(this.DBWebDataSource1_OnError);
+		// ?errors=page shows errors on an error page with an OK button, ?errors=event only
+		// through OnError; errors are shown on the same page otherwise.
+		if (Request.QueryString["errors"] == "page")
+			this.DBWebDataSource1.ErrorOption = ErrorHtmlOption.logOnErrorPage;
+		else if (Request.QueryString["errors"] == "event")
+			this.DBWebDataSource1.ErrorOption = ErrorHtmlOption.logWithErrorEvent;
 		this.DBWebNavigationExtender1 = new DBWebNavigationExtender();
 		((ISupportInitialize)(this.DBWebNavigationExtender1)).BeginInit();
 		this.DBWebNavigationExtender1.SetDataSourceAction(this.NextButton, DataSetAction.MoveNext);
@@ -33,5 +42,17 @@ public partial class CustomersPage : Page
 		ArrayList findValues = new ArrayList();
 		findValues.Add(this.FindBox);
 		this.DBWebDataSource1.LocateObjects.Add(new LocateObject("Name", findValues, this.FindButton, "Customers", true, true));
+	}
+
+	// Applying the user's changes saves the data set back to its XML file.
+	private void DBWebDataSource1_OnApplyChanges(object sender, WebControlEventArgs e)
+	{
+		e.DataSet.WriteXml(Server.MapPath("Customers.xml"), XmlWriteMode.WriteSchema);
+	}
+
+	private void DBWebDataSource1_OnError(object sender, OnErrorEventArgs e)
+	{
+		foreach (object error in e.Errors)
+			ErrorsLabel.Text += Server.HtmlEncode(error.ToString()) + "<br>";
 	}
 }

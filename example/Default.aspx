@@ -18,6 +18,11 @@ Find: <asp:TextBox ID="FindBox" runat="server" /> <asp:Button ID="FindButton" ru
 <tr><td>Country</td><td><elr:DBWebDropDownList ID="CountryDropDown" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="CountryID" LookupTableName="Countries" DataTextField="CountryName" DataValueField="CountryID" /></td></tr>
 <tr><td>Ships to</td><td><elr:DBWebListBox ID="ShipCountryList" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="ShipCountryID" LookupTableName="Countries" DataTextField="CountryName" DataValueField="CountryID" /></td></tr>
 <tr><td>Bills to</td><td><elr:DBWebRadioButtonList ID="BillCountryRadios" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="BillCountryID" LookupTableName="Countries" DataTextField="CountryName" DataValueField="CountryID" /></td></tr>
+<tr><td>Picture</td><td><elr:DBWebImage ID="PictureImage" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Picture" />
+<elr:DBWebImage ID="PictureUrlImage" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="PictureUrl" />
+<elr:DBWebImage ID="PictureCacheImage" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Picture" UseCacheFile="true" /></td></tr>
+<tr><td>Sound</td><td><elr:DBWebSound ID="SoundPlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Sound" /></td></tr>
+<tr><td>Video</td><td><elr:DBWebVideo ID="VideoPlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Video" /></td></tr>
 </table>
 <h2>Orders</h2>
 <elr:DBWebNavigator ID="OrdersNavigator" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" />
@@ -28,6 +33,12 @@ Find: <asp:TextBox ID="FindBox" runat="server" /> <asp:Button ID="FindButton" ru
 <asp:EditCommandColumn EditText="Edit" UpdateText="Update" CancelText="Cancel" />
 </Columns>
 </elr:DBWebGrid>
+<p>Amounts: Sum: <elr:DBWebAggregateControl ID="AmountSum" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" ColumnName="Amount" AggregateType="aggSum" />
+Average: <elr:DBWebAggregateControl ID="AmountAverage" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" ColumnName="Amount" AggregateType="aggAvg" />
+Count: <elr:DBWebAggregateControl ID="AmountCount" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" ColumnName="Amount" AggregateType="aggCount" />
+Minimum: <elr:DBWebAggregateControl ID="AmountMinimum" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" ColumnName="Amount" AggregateType="aggMin" />
+Maximum: <elr:DBWebAggregateControl ID="AmountMaximum" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" ColumnName="Amount" AggregateType="aggMax" />
+</p>
 <asp:Label ID="ErrorsLabel" runat="server" ForeColor="Red" EnableViewState="false" />
 </form>
 </body>

@@ -105,7 +105,7 @@ namespace Elrevia.Data.Web {
                 this.physicalImageFile = (path + this.physicalImageFile);
             }
             else {
-                this.imageUrl = ("http://" + Page.Request.Url.Host + Page.Request.ApplicationPath + "/" + this.physicalImageFile);
+                this.imageUrl = ("http://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + this.physicalImageFile);
                 this.physicalImageFile = (path + this.physicalImageFile);
                 // The physical path is stored in session so the next call, or the next request,
                 // can delete this file.
@@ -221,7 +221,7 @@ namespace Elrevia.Data.Web {
         protected override void OnPreRender(System.EventArgs args) {
             base.OnPreRender(args);
             bool isPostBack = (!ClassUtils.IsDesignTime(Page) && this.Page.IsPostBack);
-            if ((isPostBack == false)) {
+            if (((isPostBack == false) && (this.Page.Request.QueryString["elreviaimageid"] == null))) {
                 this.DeleteTempFiles();
             }
             // A request carrying this control's id in the query string is a request for the image
@@ -234,7 +234,7 @@ namespace Elrevia.Data.Web {
                 this.Page.Response.BinaryWrite(((byte[])(iBytes)));
                 this.Page.Response.End();
             }
-            else {
+            else if ((imgKey == null)) {
                 this.DataBind();
             }
         }
@@ -438,7 +438,7 @@ namespace Elrevia.Data.Web {
                                     this.Page.Session.Add(("Img_" + this.ID), blobData);
                                     // The URL is the current page plus this control's id.
                                     // OnPreRender answers that request from the session bytes.
-                                    this.ImageUrl = ("http://" + Page.Request.Url.Host + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
+                                    this.ImageUrl = ("http://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
                                 }
                             }
                         }

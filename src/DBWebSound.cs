@@ -165,7 +165,7 @@ namespace Elrevia.Data.Web {
                 this.physicalSoundFile = (path + this.physicalSoundFile);
             }
             else {
-                this.SoundUrl = ("http://" + this.Page.Request.Url.Host + this.Page.Request.ApplicationPath + "/" + this.physicalSoundFile);
+                this.SoundUrl = ("http://" + this.Page.Request.Url.Authority + this.Page.Request.ApplicationPath.TrimEnd('/') + "/" + this.physicalSoundFile);
                 this.physicalSoundFile = (path + this.physicalSoundFile);
                 // The physical path is stored so a later call can delete this file before writing
                 // a new one.
@@ -277,7 +277,7 @@ namespace Elrevia.Data.Web {
         protected override void OnPreRender(System.EventArgs args) {
             base.OnPreRender(args);
             bool isPostBack = (!ClassUtils.IsDesignTime(Page) && this.Page.IsPostBack);
-            if ((isPostBack == false)) {
+            if (((isPostBack == false) && (this.Page.Request.QueryString["elreviaimageid"] == null))) {
                 this.DeleteTempFiles();
             }
             // The query key is shared with the image control and matches on the control ID. A
@@ -289,7 +289,7 @@ namespace Elrevia.Data.Web {
                 this.Page.Response.BinaryWrite(((byte[])(iBytes)));
                 this.Page.Response.End();
             }
-            else {
+            else if ((imgKey == null)) {
                 this.DataBind();
             }
         }
@@ -409,7 +409,7 @@ namespace Elrevia.Data.Web {
                                 }
                                 else {
                                     this.Page.Session.Add(("Snd_" + this.ID), blobData);
-                                    this.SoundUrl = ("http://" + this.Page.Request.Url.Host + this.Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
+                                    this.SoundUrl = ("http://" + this.Page.Request.Url.Authority + this.Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
                                 }
                             }
                         }

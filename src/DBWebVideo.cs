@@ -181,7 +181,7 @@ namespace Elrevia.Data.Web
 			}
 			else
 			{
-				this.SoundUrl = "http://" + Page.Request.Url.Host + Page.Request.ApplicationPath + "/" + physicalMoveFile;
+				this.SoundUrl = "http://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + physicalMoveFile;
 				physicalMoveFile = FilePath + physicalMoveFile;
 				// The file path is kept in the session so the next call for this control can
 				// delete the previous file.
@@ -289,7 +289,7 @@ namespace Elrevia.Data.Web
 			// At design time this always counts as a first load, so temp files are cleared on
 			// every prerender.
 			bool isPostBack = !ClassUtils.IsDesignTime(Page) && Page.IsPostBack;
-			if (!isPostBack) {
+			if (!isPostBack && Page.Request.QueryString["elreviaimageid"] == null) {
 				DeleteTempFiles();
 			}
 			// A request carrying elreviaimageid equal to this control's ID gets the raw clip
@@ -306,7 +306,8 @@ namespace Elrevia.Data.Web
 					return;
 				}
 			}
-			DataBind();
+			if(sElreviaImageID == null)
+				DataBind();
 		}
 		protected void CreateImageFile(byte[] byteBlobData)
 		{
@@ -423,7 +424,7 @@ namespace Elrevia.Data.Web
 								Page.Session["Snd_" + ID] = dataBlob;
 								// Points back to this page. OnPreRender then answers that request
 								// with the bytes stored under "Snd_" + ID.
-								SoundUrl = "http://" + Page.Request.Url.Host + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + ID;
+								SoundUrl = "http://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + ID;
 							}
 						}
 					}

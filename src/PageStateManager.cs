@@ -1173,16 +1173,19 @@ namespace Elrevia.Data.Web
 		}
 
 		/// <summary>
-		/// Builds the current-row list used inside delta keys. The table's own slot is forced to 0
-		/// so a key depends on the parent positions only, not on where this table is scrolled.
+		/// Builds the current-row list used inside delta keys. Every slot but the parents' is
+		/// forced to 0 so a key depends on the parent positions only, not on where this table or
+		/// its detail tables are scrolled.
 		/// </summary>
 		protected ArrayList RegularizeParentRows( string TableName )
 		{
 			ArrayList currentRows = new ArrayList();
-			int j = dataSource.IndexOfTable(TableName);
+			ArrayList parents = new ArrayList();
+			for (string p = dataSourceAccess.ParentTableNameForChildTable(TableName); p != null; p = dataSourceAccess.ParentTableNameForChildTable(p))
+				parents.Add(dataSource.IndexOfTable(p));
 			for (int i = 0; i < this.CurrentRow.Length; ++i)
 			{
-				if (i == j)
+				if (parents.IndexOf(i) < 0)
 				{
 					currentRows.Add(0);
 				}
@@ -2013,8 +2016,11 @@ namespace Elrevia.Data.Web
 			{
 				case ClientAction.ecaPrevious :
 					page.Session[TableName + "_LastButtonSelected"] = "Prev";
-					// Prev on the first row stays there instead of wrapping to the last.
-					this.FCurrentRowHolder = Math.Max(this.FCurrentRowHolder - 1, 0);
+					// Prev steps over deleted rows and stays on the first live row instead of
+					// wrapping to the last.
+					do this.FCurrentRowHolder--; while (this.FCurrentRowHolder >= 0 && this.IsRowDeleted(TableName, this.FCurrentRowHolder));
+					if (this.FCurrentRowHolder < 0)
+						this.FCurrentRowHolder = iCurrentRow;
 					iDirection = -1;
 
 					bNewRow = true;
@@ -2022,7 +2028,9 @@ namespace Elrevia.Data.Web
 
 				case ClientAction.ecaNext :
 					page.Session[TableName + "_LastButtonSelected"] = "Next";
-					this.FCurrentRowHolder = Math.Min(this.FCurrentRowHolder + 1, Math.Max(ARowCount - 1, 0));
+					do this.FCurrentRowHolder++; while (this.FCurrentRowHolder < ARowCount && this.IsRowDeleted(TableName, this.FCurrentRowHolder));
+					if (this.FCurrentRowHolder >= ARowCount)
+						this.FCurrentRowHolder = iCurrentRow;
 					// has to always be true so we don't leave the view before firing the event
 					bNewRow = true; 
 					break;

@@ -28,6 +28,15 @@ namespace Elrevia.Data.Web.Tests
 
         public string Click(string buttonName, IDictionary<string, string> changes = null) => Submit(buttonName, changes);
 
+        // Posts the form as the page's javascript __doPostBack(target, argument) does (link buttons, grid commands).
+        public string PostBack(string target, string argument = "", IDictionary<string, string> changes = null)
+        {
+            var all = changes == null ? new Dictionary<string, string>() : new Dictionary<string, string>(changes);
+            all["__EVENTTARGET"] = target;
+            all["__EVENTARGUMENT"] = argument;
+            return Submit(null, all);
+        }
+
         // The value the browser would post for the field with this name or id (null if none/not posted).
         public string Value(string nameOrId)
         {
@@ -37,7 +46,7 @@ namespace Elrevia.Data.Web.Tests
 
         string Submit(string button, IDictionary<string, string> changes)
         {
-            var form = Regex.Match(Html, @"<form\b([^>]*)>(.*?)</form>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            var form = Regex.Match(Html, @"<form\b([^>]*)>(.*?)(?:</form>|$)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             if (!form.Success) throw new InvalidOperationException("No form on the last page");
             string action;
             var target = Attrs(form.Groups[1].Value).TryGetValue("action", out action) ? new Uri(Url, action) : Url;

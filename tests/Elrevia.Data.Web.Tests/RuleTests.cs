@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using Xunit;
+
+namespace Elrevia.Data.Web.Tests
+{
+    // Rules the navigate, edit, insert/delete, grid and master/detail jobs rest on, driven
+    // in-process through the data source's interfaces as the controls call them.
+    public class RuleTests
+    {
+        // Buttons are read in a fixed order, the first match wins; Cancel comes before all.
+        [Fact]
+        public void ClientActionsFollowTheirOrderAndStopAtTheEnds()
+        {
+            var u = new User();
+            u.Post("Customers:Prev");
+            Assert.Equal(0, u.Row("Customers"));                      // Prev on row 0 stays there
+            u.Post("Customers:Prev", "Customers:Next");
+            Assert.Equal(1, u.Row("Customers"));                      // Next is read before Prev
+            u.Post("Customers:Last");
+            u.Post("Customers:Next");
+            Assert.Equal(2, u.Row("Customers"));                      // Next on the last row stays there
+            u.Post("Customers:First");
+            u.Post("Customers:Next", "Customers:_CancelChange", "NameBox=Zed", "DBWid_NameBox=Customers:Name");
+            Assert.Equal(0, u.Row("Customers"));                      // Cancel beats the navigation...
+            Assert.Equal("Alice Archer", u.Value("Customers", "Name"));  // ...and drops the posted value
+            Assert.False(u.Source.HasDelta(u.Page, "Customers"));
+            u.Page.Session["_DBWebCancelAll"] = true;                 // a registered Cancel button
+            u.Post("Customers:Next");
+            Assert.Equal(0, u.Row("Customers"));
+        }
+
+        [Fact]
+        public void DeleteOnAnEmptyTableAndInsertIntoASortedViewAreCancelled()
+        {
+            var u = new User();
+            u.Post("Customers:Last");                                 // Carla: no orders
+            Assert.Equal(0, u.Count("Orders"));
+            Assert.Equal(-1, u.Row("Orders"));
+            u.Post("Orders:Delete");
+            u.Post("Orders:_DeleteRow=0");
+            Assert.False(u.Source.HasDelta(u.Page, "Orders"));
+            Assert.Equal(-1, u.Row("Orders"));
+            Assert.Empty(u.Source.GetErrors(u.Page));
+
+            var sorted = new User(() => new DataView(User.Data().Tables["Customers"], "", "Name DESC", DataViewRowState.CurrentRows));
+            Assert.Equal("Carla Cook", sorted.Value("Customers", "Name"));
+            sorted.Post("Customers:Insert");
+            Assert.Equal(3, sorted.Count("Customers"));
+            Assert.False(sorted.Source.HasDelta(sorted.Page, "Customers"));
+        }
+
+        // A deleted row stays in the table and the row count; the display row, the shown table and
+        // the grid's visible-row posts (_SetCurrentRow, _DeleteRow) step over it.
+        [Fact]
+        public void DeletedRowsAreSkippedByDisplayRowsAndGridRows()
+        {
+            var u = new User();
+            u.Post("Orders:Next");
+            u.Post("Orders:Delete");                                  // Chair, physical row 1
+            Assert.Equal(0, u.Row("Orders"));                         // back to the previous live row
+            Assert.Equal(4, u.Count("Orders"));
+            Assert.Equal(new[] { "Lamp", "Desk", "Shelf" }, u.Shown("Orders", "Item"));
+            u.Post("Orders:Next");
+            Assert.Equal(2, u.Row("Orders"));
+            Assert.Equal(1, u.Display("Orders"));
+            Assert.Equal("Desk", u.Value("Orders", "Item"));
+            u.Post("Orders:_SetCurrentRow=2");                        // grid row 2 is Shelf
+            Assert.Equal(3, u.Row("Orders"));
+            Assert.Equal(2, u.Display("Orders"));
+            u.Post("Orders:_DeleteRow=1");                            // grid row 1 is Desk
+            Assert.Equal(new[] { "Lamp", "Shelf" }, u.Shown("Orders", "Item"));
+            Assert.Equal("Shelf", u.Value("Orders", "Item"));
+            Assert.Equal(1, u.Display("Orders"));
+        }
+
+        // Insert adds a row at the end (count + 1, current row = old count); the next post fills it.
+        [Fact]
+        public void InsertedRowsAreCountedAndFilledByTheNextPost()
+        {
+            var u = new User();
+            u.Post("Customers:Insert");
+            Assert.Equal(4, u.Count("Customers"));
+            Assert.Equal(3, u.Row("Customers"));
+            Assert.Null(u.Value("Customers", "Name"));
+            Assert.Equal(0, u.Count("Orders"));
+            u.Post("Customers:First", "NameBox=Dora Dean", "DBWid_NameBox=Customers:Name");
+            u.Post("Customers:Last");
+            Assert.Equal("Dora Dean", u.Value("Customers", "Name"));
+            u.Post("Customers:Delete");
+            u.Post("Customers:Last");
+            Assert.Equal("Carla Cook", u.Value("Customers", "Name"));
+            Assert.Equal(4, u.Count("Customers"));
+
+            u.Post("Customers:First");
+            u.Post("Customers:Next");                                 // Bruno
+            u.Post("Orders:Insert");
+            Assert.Equal(3, u.Count("Orders"));
+            Assert.Equal(2, u.Row("Orders"));
+            Assert.Equal(2, u.Value("Orders", "CustomerID"));         // the master's key
+            u.Post("Orders:First", "IdBox=203", "DBWid_IdBox=Orders:OrderID", "ItemBox=Vase", "DBWid_ItemBox=Orders:Item");
+            u.Post("Customers:Prev");
+            Assert.DoesNotContain("Vase", u.Shown("Orders", "Item"));
+            u.Post("Customers:Next");
+            Assert.Equal(new[] { "Rug", "Mirror", "Vase" }, u.Shown("Orders", "Item"));
+            Assert.Equal(new[] { "201", "202", "203" }, u.Shown("Orders", "OrderID"));
+        }
+
+        // Fails today: a master row's delete key (RegularizeParentRows) also holds the detail table's
+        // current row, so once Orders' row differs (-1 under Carla, 0 under Bruno) IsRowDeleted no
+        // longer sees the deleted customer and Last / Next reach it again.
+        [Fact]
+        public void DeletedLastCustomerIsNotReachedAgain()
+        {
+            var u = new User();
+            u.Post("Customers:Last");
+            u.Post("Customers:Delete");
+            Assert.Equal("Bruno Baker", u.Value("Customers", "Name"));
+            u.Post("Customers:Last");
+            Assert.Equal("Bruno Baker", u.Value("Customers", "Name"));
+        }
+
+        // Fails today: Prev clamps to row 0, then ResetCurrentRow searches backwards from a deleted
+        // row 0, wraps and lands on the last row.
+        [Fact]
+        public void PrevOnTheFirstLiveRowStaysThere()
+        {
+            var u = new User();
+            u.Post("Orders:Delete");                                  // Lamp
+            Assert.Equal("Chair", u.Value("Orders", "Item"));
+            u.Post("Orders:Prev");
+            Assert.Equal("Chair", u.Value("Orders", "Item"));
+        }
+
+        // The detail table is the current master row's children; its count and row follow the master.
+        [Fact]
+        public void DetailViewIsTheCurrentMastersChildren()
+        {
+            var u = new User();
+            var ds = u.Source;
+            Assert.Equal("CustomerOrders", ds.GetRelation(u.Page, "Customers", "").RelationName);
+            Assert.Equal("CustomerOrders", ds.GetRelation(u.Page, "", "Orders").RelationName);
+            Assert.Null(ds.GetRelation(u.Page, "", "Customers"));
+            Assert.True(ds.IsDetailTable("Orders"));
+            Assert.False(ds.IsDetailTable("Customers"));
+            Assert.Equal("Customers", ds.FirstParent("Orders"));
+            Assert.Null(ds.FirstParent("Customers"));
+            Assert.Equal("Customers", ds.ParentTableNameForChildTable("Orders"));
+            Assert.Null(ds.ParentTableNameForChildTable("Customers"));
+
+            Assert.Equal(3, u.Count("Customers"));
+            Assert.Equal(4, u.Count("Orders"));
+            Assert.Equal(new[] { "1", "1", "1", "1" }, u.Shown("Orders", "CustomerID"));
+            u.Post("Orders:Last");
+            u.Post("Customers:Next");
+            Assert.Equal(new[] { "201", "202" }, u.Shown("Orders", "OrderID"));
+            Assert.Equal(2, u.Count("Orders"));
+            Assert.Equal(0, u.Row("Orders"));                         // a new master row starts at its first child
+            Assert.Equal(1, u.Source.GetParentRow(u.Page, "Orders"));
+            Assert.Equal(1, u.Source.GetFirstParentRow(u.Page, "Orders"));
+            Assert.Equal(-1, u.Source.GetParentRow(u.Page, "Customers"));
+            u.Post("Customers:Next");
+            Assert.Empty(u.Shown("Orders", "OrderID"));
+            Assert.Equal(-1, u.Row("Orders"));
+            Assert.Equal(-1, u.Count("Nowhere"));
+        }
+    }
+
+    // One user's session across simulated requests. Each request gets a fresh Page and
+    // DBWebDataSource over the same session, as the host gives; after the post is handled the
+    // row info that DBWebDataLink.WriteRowInfo writes for each bound table is written.
+    // Page's constructor reads web.config, which fails outside an ASP.NET host under Mono, so
+    // the page is made without running it: Page.Session then reads HttpContext.Current.
+    public class User
+    {
+        public static readonly string[] BoundTables = { "Customers", "Orders" };
+        readonly HttpSessionStateContainer session = new HttpSessionStateContainer("rule-test", new SessionStateItemCollection(),
+            new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+        public Page Page { get; private set; }
+        public DBWebDataSource Source { get; private set; }
+
+        readonly Func<object> source;
+
+        public User(Func<object> source = null) { this.source = source ?? Data; Post(null); }
+
+        // fields: "name=value", or "name" for a button (posted as "true").
+        public void Post(params string[] fields)
+        {
+            var ctx = new HttpContext(new HttpRequest("Default.aspx", "http://localhost/Default.aspx", ""), new HttpResponse(new StringWriter()));
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, session);
+            HttpContext.Current = ctx;
+            Page = (Page)FormatterServices.GetUninitializedObject(typeof(Page));
+            Source = new DBWebDataSource { DataSource = source() };
+            if (fields != null)
+            {
+                var post = new NameValueCollection();
+                foreach (var f in fields) { int i = f.IndexOf('='); post.Add(i < 0 ? f : f.Substring(0, i), i < 0 ? "true" : f.Substring(i + 1)); }
+                ((IPageStateManager)Source).SetChangedValues(Page, post, null);
+            }
+            foreach (var t in BoundTables) WriteRowInfo(t);
+        }
+
+        void WriteRowInfo(string t)
+        {
+            var s = Page.Session;
+            s[t + "ParentRow"] = Convert.ToString(Source.GetParentRow(Page, t));
+            s[t + "FirstParentRow"] = Convert.ToString(Source.GetFirstParentRow(Page, t));
+            s[t + "RowIndex"] = Convert.ToString(Source.GetCurrentRow(Page, t));
+            s[t + "RowCount"] = Convert.ToString(Source.GetRowCount(Page, t));
+            s[t + "LastRow"] = "-1";
+            s.Remove("_DBWebCancelAll");
+        }
+
+        public int Row(string t) => Source.GetCurrentRow(Page, t);
+        public int Count(string t) => Source.GetRowCount(Page, t);
+        public int Display(string t) => Source.GetDisplayRow(Page, t);
+        public object Value(string t, string c) => Source.GetColumnValue(Page, t, c);
+        public string[] Keys() => Page.Session.Keys.Cast<string>().ToArray();
+        // What the grid shows: the display table's values of a column.
+        public string[] Shown(string t, string c)
+        {
+            var o = Source.GetTableOrView(Page, t);
+            var v = o as DataView ?? ((DataTable)o).DefaultView;
+            return v.Cast<DataRowView>().Select(r => Convert.ToString(r[c])).ToArray();
+        }
+
+        // Customers.xml's customers and orders, with its relation.
+        public static DataSet Data()
+        {
+            var ds = new DataSet("CustomerData");
+            var c = ds.Tables.Add("Customers");
+            c.Columns.Add("CustomerID", typeof(int));
+            c.Columns.Add("Name", typeof(string));
+            c.PrimaryKey = new[] { c.Columns[0] };
+            var o = ds.Tables.Add("Orders");
+            o.Columns.Add("OrderID", typeof(int));
+            o.Columns.Add("CustomerID", typeof(int));
+            o.Columns.Add("Item", typeof(string));
+            o.Columns.Add("Amount", typeof(double));
+            o.PrimaryKey = new[] { o.Columns[0] };
+            ds.Relations.Add("CustomerOrders", c.Columns["CustomerID"], o.Columns["CustomerID"]);
+            c.Rows.Add(1, "Alice Archer"); c.Rows.Add(2, "Bruno Baker"); c.Rows.Add(3, "Carla Cook");
+            o.Rows.Add(101, 1, "Lamp", 40); o.Rows.Add(102, 1, "Chair", 75.5); o.Rows.Add(103, 1, "Desk", 210); o.Rows.Add(104, 1, "Shelf", 60);
+            o.Rows.Add(201, 2, "Rug", 120); o.Rows.Add(202, 2, "Mirror", 35);
+            ds.AcceptChanges();
+            return ds;
+        }
+    }
+}

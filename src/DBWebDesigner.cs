@@ -31,7 +31,7 @@ namespace Elrevia.Data.Web
 				
 				// Switching the data source to another XML file drops the table name, because that
 				// table may not exist in the new file.
-				if ((ce.Member.Name == "XMLFileName") && (ce.OldValue != null) && (ce.OldValue.ToString() != ce.NewValue.ToString()))
+				if ((ce.Member.Name == "XMLFileName") && (ce.OldValue != null) && (ce.OldValue.ToString() != Convert.ToString(ce.NewValue)))
 					DU.SetPropertyValue(webControl, "TableName", null);
 			}
 		}
@@ -646,6 +646,23 @@ namespace Elrevia.Data.Web
 			this.FDBWebControlDesigner = new DBWebDesigner();
 		}
 
+		public override void Initialize(System.ComponentModel.IComponent component)
+		{
+			base.Initialize(component);
+
+			componentChangeService = (System.ComponentModel.Design.IComponentChangeService) this.GetService(typeof(System.ComponentModel.Design.IComponentChangeService));
+			if (componentChangeService != null)
+			{
+				componentRemovedHandler = new ComponentEventHandler(this.OnComponentRemoving);
+				componentChangeService.ComponentRemoved += componentRemovedHandler;
+				componentChangedHandler = new ComponentChangedEventHandler(this.OnComponentChanged);
+				componentChangeService.ComponentChanged += componentChangedHandler;
+			}
+
+			if (component is IDBWebDataLink)
+				webControl = (IDBWebDataLink) component;
+		}
+
 		protected override void PreFilterProperties(System.Collections.IDictionary properties)
 		{
 			base.PreFilterProperties(properties);
@@ -759,6 +776,23 @@ namespace Elrevia.Data.Web
 		public DBWebCalendarDesigner()
 		{
 			this.FDBWebControlDesigner = new DBWebDesigner();
+		}
+
+		public override void Initialize(System.ComponentModel.IComponent component)
+		{
+			base.Initialize(component);
+
+			componentChangeService = (System.ComponentModel.Design.IComponentChangeService) this.GetService(typeof(System.ComponentModel.Design.IComponentChangeService));
+			if (componentChangeService != null)
+			{
+				componentRemovedHandler = new ComponentEventHandler(this.OnComponentRemoving);
+				componentChangeService.ComponentRemoved += componentRemovedHandler;
+				componentChangedHandler = new ComponentChangedEventHandler(this.OnComponentChanged);
+				componentChangeService.ComponentChanged += componentChangedHandler;
+			}
+
+			if (component is IDBWebDataLink)
+				webControl = (IDBWebDataLink) component;
 		}
 
 		protected override void PreFilterProperties(System.Collections.IDictionary properties)

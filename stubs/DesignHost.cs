@@ -25,6 +25,7 @@ namespace Elrevia.Data.Web.Stubs
 	using System.Windows.Forms;
 	using System.Windows.Forms.Design;
 	using Elrevia.Data.Web;
+	using Control = System.Windows.Forms.Control;
 	using WebControl = System.Web.UI.WebControls.WebControl;
 
 	/// <summary>
@@ -46,10 +47,18 @@ namespace Elrevia.Data.Web.Stubs
 		public event ComponentChangingEventHandler ComponentChanging;
 		public event ComponentEventHandler ComponentRemoved;
 		public event ComponentEventHandler ComponentRemoving;
-		public event ComponentRenameEventHandler ComponentRename;
+		// The stand-in renames nothing.
+		public event ComponentRenameEventHandler ComponentRename
+		{
+			add { }
+			remove { }
+		}
 
 		public DesignHost()
 		{
+			// The list boxes must not put a Windows Forms synchronization context on the test's
+			// thread.
+			WindowsFormsSynchronizationContext.AutoInstall = false;
 			FChanging = new ArrayList();
 		}
 
@@ -169,12 +178,17 @@ namespace Elrevia.Data.Web.Stubs
 		#endregion
 
 		#region --- IServiceProvider --------------------------------------
-		public new object GetService(Type serviceType)
+		protected override object GetService(Type serviceType)
 		{
 			if (serviceType == typeof(IComponentChangeService) || serviceType == typeof(IWindowsFormsEditorService) ||
 				serviceType == typeof(IContainer) || serviceType == typeof(DesignHost))
 				return this;
 			return null;
+		}
+
+		object IServiceProvider.GetService(Type serviceType)
+		{
+			return GetService(serviceType);
 		}
 		#endregion
 
@@ -264,7 +278,7 @@ namespace Elrevia.Data.Web.Stubs
 
 		public object GetService(Type serviceType)
 		{
-			return FHost.GetService(serviceType);
+			return ((IServiceProvider)FHost).GetService(serviceType);
 		}
 	}
 
@@ -314,7 +328,7 @@ namespace Elrevia.Data.Web.Stubs
 
 		public object GetService(Type serviceType)
 		{
-			return FHost.GetService(serviceType);
+			return ((IServiceProvider)FHost).GetService(serviceType);
 		}
 	}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Specialized;
 using System.Data;
 using System.IO;
@@ -170,6 +171,66 @@ namespace Elrevia.Data.Web.Tests
             Assert.Empty(u.Shown("Orders", "OrderID"));
             Assert.Equal(-1, u.Row("Orders"));
             Assert.Equal(-1, u.Count("Nowhere"));
+        }
+    }
+
+    // Rules the aggregate, apply and error jobs rest on.
+    public class AggregateAndErrorRuleTests
+    {
+        const string Amount = "DBWid_AmountBox=Orders:Amount";
+
+        object Agg(User u, AggType type, bool ignoreNulls)
+        {
+            return u.Source.GetAggregateValue(u.Page, "Orders", "Amount", type, ignoreNulls);
+        }
+
+        [Fact]
+        public void EachAggregateTypeWithAndWithoutNulls()
+        {
+            var u = new User();
+            Assert.Equal(385.5, Agg(u, AggType.aggSum, true));
+            Assert.Equal(96.375, Agg(u, AggType.aggAvg, true));
+            Assert.Equal(4, Agg(u, AggType.aggCount, true));
+            Assert.Equal(40.0, Agg(u, AggType.aggMin, true));
+            Assert.Equal(210.0, Agg(u, AggType.aggMax, true));
+
+            u = new User(() => { var ds = User.Data(); ds.Tables["Orders"].Rows[0]["Amount"] = DBNull.Value; return ds; });
+            Assert.Equal(345.5, Agg(u, AggType.aggSum, false));
+            Assert.Equal(3, Agg(u, AggType.aggCount, true));
+            Assert.Equal(4, Agg(u, AggType.aggCount, false));
+            Assert.Equal(345.5 / 3, Agg(u, AggType.aggAvg, true));
+            Assert.Equal(345.5 / 4, Agg(u, AggType.aggAvg, false));
+            Assert.Equal(210.0, Agg(u, AggType.aggMax, true));
+        }
+
+        [Fact]
+        public void UnfitColumnTypesAreRefusedForSumAndAverage()
+        {
+            var orders = User.Data().Tables["Orders"];
+            Assert.False(ClassUtils.CheckColumnTypeForAggregate(orders.Columns["Item"], AggType.aggSum));
+            Assert.False(ClassUtils.CheckColumnTypeForAggregate(orders.Columns["Item"], AggType.aggAvg));
+            Assert.True(ClassUtils.CheckColumnTypeForAggregate(orders.Columns["Item"], AggType.aggMax));
+            Assert.True(ClassUtils.CheckColumnTypeForAggregate(orders.Columns["Item"], AggType.aggCount));
+            Assert.True(ClassUtils.CheckColumnTypeForAggregate(orders.Columns["Amount"], AggType.aggSum));
+        }
+
+        [Fact]
+        public void BadValuesAreErrorsThatTheEventSeesOnce()
+        {
+            var u = new User();
+            u.Post(Amount, "AmountBox=abc");
+            Assert.Equal(40.0, u.Value("Orders", "Amount"));            // the row keeps its value
+            Assert.Equal(new[] { "Input string was not in a correct format." }, u.Source.GetErrors(u.Page).ToArray());
+            Assert.Equal("", u.Source.GetWarningHtml(u.Page, "Orders"));
+
+            u.Post(Amount, "AmountBox=x", "DBWid_ItemBox=Orders:Item", "ItemBox=Vase", "DBWid_Item2=Orders:Item", "Item2=Jar");
+            Assert.Single(u.Source.GetWarnings(u.Page));                // the column posted twice
+            Assert.Equal("Vase", u.Value("Orders", "Item"));            // the first posted value is used
+            ArrayList seen = null;
+            u.Source.OnError += (sender, e) => seen = e.Errors;
+            ((IPageStateManager)u.Source).DoOnError(u.Page);
+            Assert.Single(seen);
+            Assert.Empty(u.Source.GetErrors(u.Page));
         }
     }
 

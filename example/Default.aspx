@@ -6,6 +6,7 @@
 <form id="form1" runat="server">
 <h2>Customer</h2>
 <elr:DBWebNavigator ID="CustomersNavigator" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" />
+<asp:Label ID="NavigatorLabel" runat="server" EnableViewState="false" />
 <asp:Button ID="NextButton" runat="server" Text="Next customer" /> <asp:Button ID="PrevButton" runat="server" Text="Previous customer" />
 Find: <asp:TextBox ID="FindBox" runat="server" /> <asp:Button ID="FindButton" runat="server" Text="Find" />
 <table>

@@ -30,6 +30,7 @@ public partial class CustomersPage : Page
 			this.DBWebDataSource1.ErrorOption = ErrorHtmlOption.logOnErrorPage;
 		else if (Request.QueryString["errors"] == "event")
 			this.DBWebDataSource1.ErrorOption = ErrorHtmlOption.logWithErrorEvent;
+		this.CustomersNavigator.OnButtonClick += new DBWebNavigatorEvent(this.CustomersNavigator_OnButtonClick);
 		this.DBWebNavigationExtender1 = new DBWebNavigationExtender();
 		((ISupportInitialize)(this.DBWebNavigationExtender1)).BeginInit();
 		this.DBWebNavigationExtender1.SetDataSourceAction(this.NextButton, DataSetAction.MoveNext);
@@ -48,6 +49,11 @@ public partial class CustomersPage : Page
 	private void DBWebDataSource1_OnApplyChanges(object sender, WebControlEventArgs e)
 	{
 		e.DataSet.WriteXml(Server.MapPath("Customers.xml"), XmlWriteMode.WriteSchema);
+	}
+
+	private void CustomersNavigator_OnButtonClick(object sender, DBWebButtonClickArgs e)
+	{
+		NavigatorLabel.Text = e.ButtonName;
 	}
 
 	private void DBWebDataSource1_OnError(object sender, OnErrorEventArgs e)

@@ -222,16 +222,10 @@ namespace Elrevia.Data.Web
 			return false;
 		}
 
+		// The click is raised in OnPreRender, once the data source is bound and has applied
+		// the action.
 		void IPostBackDataHandler.RaisePostDataChangedEvent()
 		{
-			if (FClickedAction == null || OnButtonClick == null)
-				return;
-			// The source is bound in OnPreRender, so it may still be missing here unless the page
-			// bound earlier; the data source has not yet applied the action either.
-			object table = null;
-			if (IDataLink.DBDataSource != null)
-				table = IDataLink.DBDataSource.GetTableOrView(Page, IDataLink.TableName);
-			OnButtonClick(this, new DBWebButtonClickArgs(FClickedAction, table));
 		}
 		#endregion
 
@@ -244,6 +238,9 @@ namespace Elrevia.Data.Web
 			if (s != null)
 				return;
 			this.DataBind();
+			if (FClickedAction != null && OnButtonClick != null && IDataLink.DBDataSource != null)
+				OnButtonClick(this, new DBWebButtonClickArgs(FClickedAction,
+					IDataLink.DBDataSource.GetTableOrView(Page, IDataLink.TableName)));
 		}
 
 		protected override void Render(HtmlTextWriter output)

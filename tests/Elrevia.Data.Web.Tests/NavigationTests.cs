@@ -51,6 +51,7 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal("Bruno Baker", s.Value("NameBox"));
             s.Click("Customers:Last");
             Assert.Equal("Carla Cook", s.Value("NameBox"));
+            Assert.Contains("<span id=\"NavigatorLabel\">Last</span>", s.Html);   // the navigator's click event
             s.Click("Customers:Prev");
             Assert.Equal("Bruno Baker", s.Value("NameBox"));
             s.Click("Customers:First");

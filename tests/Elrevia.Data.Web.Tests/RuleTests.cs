@@ -203,6 +203,34 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal(210.0, Agg(u, AggType.aggMax, true));
         }
 
+        // ApplyToServer and auto-apply hand the data set with the session's changes to the page's
+        // handler; it then becomes the source and the changes are gone from the session.
+        [Fact]
+        public void ApplyHandsTheChangesToTheHandlerAndMakesThemTheSource()
+        {
+            var u = new User();
+            DataSet applied = null;
+            u.Setup = ds => ds.OnApplyChanges += (sender, e) => applied = e.DataSet.GetChanges();
+            u.Post("Orders:Delete");                                    // Lamp
+            u.Post("Customers:ApplyToServer", "DBWid_NameBox=Customers:Name", "NameBox=Alicia");
+            Assert.Equal("Alicia", applied.Tables["Customers"].Rows.Cast<DataRow>().Single()["Name"]);
+            var deleted = applied.Tables["Orders"].Rows.Cast<DataRow>().Single();
+            Assert.Equal(DataRowState.Deleted, deleted.RowState);
+            Assert.Equal("Lamp", deleted["Item", DataRowVersion.Original]);
+            Assert.False(u.Source.HasDelta(u.Page, ""));
+            u.Post();
+            Assert.Equal("Alicia", u.Value("Customers", "Name"));
+            Assert.Equal(3, u.Count("Orders"));
+            Assert.Equal(new[] { "Chair", "Desk", "Shelf" }, u.Shown("Orders", "Item"));
+
+            var auto = new User();
+            applied = null;
+            auto.Setup = ds => ds.OnAutoApplyChanges += (sender, e) => applied = e.DataSet.GetChanges();
+            auto.Post("DBWid_NameBox=Customers:Name", "NameBox=Alf");
+            Assert.Equal("Alf", applied.Tables["Customers"].Rows[0]["Name"]);
+            Assert.False(auto.Source.HasDelta(auto.Page, ""));
+        }
+
         [Fact]
         public void UnfitColumnTypesAreRefusedForSumAndAverage()
         {
@@ -249,6 +277,9 @@ namespace Elrevia.Data.Web.Tests
 
         readonly Func<object> source;
 
+        // What the page's code does to each request's data source (event handlers).
+        public Action<DBWebDataSource> Setup;
+
         public User(Func<object> source = null) { this.source = source ?? Data; Post(null); }
 
         // fields: "name=value", or "name" for a button (posted as "true").
@@ -259,6 +290,7 @@ namespace Elrevia.Data.Web.Tests
             HttpContext.Current = ctx;
             Page = (Page)FormatterServices.GetUninitializedObject(typeof(Page));
             Source = new DBWebDataSource { DataSource = source() };
+            if (Setup != null) Setup(Source);
             if (fields != null)
             {
                 var post = new NameValueCollection();

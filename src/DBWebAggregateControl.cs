@@ -37,19 +37,12 @@ namespace Elrevia.Data.Web
 		}
 
 		/// <summary>
-		/// The bound column, from a DataTable or a DataView's table; null when missing.
+		/// The bound column; null when missing.
 		/// </summary>
 		protected DataColumn GetColumn()
 		{
-			if (ClassUtils.IsEmpty(IColumnLink.ColumnName))
-				return null;
-			object tableOrView = IColumnLink.DBDataSource.GetTableOrView(Page, IColumnLink.TableName);
-			DataTable table = null;
-			if (tableOrView is DataView)
-				table = ((DataView)tableOrView).Table;
-			else
-				table = tableOrView as DataTable;
-			if (table == null || !table.Columns.Contains(IColumnLink.ColumnName))
+			DataTable table = ((IDBDataSourceDesign)IColumnLink.DBDataSource).CheckExpression(Page, IColumnLink.TableName) as DataTable;
+			if (table == null || ClassUtils.IsEmpty(IColumnLink.ColumnName))
 				return null;
 			return table.Columns[IColumnLink.ColumnName];
 		}

@@ -1657,7 +1657,7 @@ namespace Elrevia.Data.Web
 		}
 
 		/// <summary>
-		/// Visits rows 0 to j-1, where j is the row count minus deletes, skipping deleted rows.
+		/// Visits every row but the deleted ones; j is the row count minus deletes.
 		/// With ignoreNullValues the average divides by the non-null count. For example, values 2,
 		/// 4 and null give 6/2=3, and 6/3=2 without it. A divisor of 0 leaves the sum unchanged.
 		/// </summary>
@@ -1669,7 +1669,7 @@ namespace Elrevia.Data.Web
 			int i = 0;
 			int j = this.GetRowCount( TableName ) - this.GetDeleteCount( TableName, -1);
 
-			for(int k = 0; k < j; ++k)
+			for(int k = 0; k < this.GetRowCount( TableName ); ++k)
 			{
 				if (!(!ClassUtils.IsDesignTime(page) && this.IsRowDeleted( TableName, k )))
 				{
@@ -1792,7 +1792,7 @@ namespace Elrevia.Data.Web
 			{
 				column = ((DataView) tableOrView).Table.Columns[ColumnName];
 			}
-			for(int k = 0; k < j; ++k)
+			for(int k = 0; k < this.GetRowCount( TableName ); ++k)
 			{
 				if (!(!ClassUtils.IsDesignTime( page ) && this.IsRowDeleted( TableName, k )))
 				{
@@ -1805,7 +1805,7 @@ namespace Elrevia.Data.Web
 						obj1 = ((DataView) tableOrView)[k].Row[ColumnName];
 					}
 
-					if (!((obj1 == null) && ignoreNull))
+					if (!(((obj1 == null) || (obj1 is DBNull)) && ignoreNull))
 					{
 						// The first non-DBNull value starts the running result.
 						if (obj == null)
@@ -1941,7 +1941,7 @@ namespace Elrevia.Data.Web
 			if (ignoreNullValues) 
 			{
 				object tableOrView = dataSourceAccess.GetTableOrView( page, TableName, true, false, false );
-				for (int k = 0; k < i; ++k)
+				for (int k = 0; k < this.GetRowCount( TableName ); ++k)
 				{
 					object obj = null; // obj ref
 					if (ClassUtils.IsDesignTime(page) || !this.IsRowDeleted( TableName, k ))
@@ -2180,7 +2180,7 @@ namespace Elrevia.Data.Web
 				{
 					clientAction = ClientAction.ecaCancel;
 				}
-				else if (this.idataSource.HasDetailRecords(page, TableName ) && this.dataSource.CascadingDeletes != 0)
+				else if (this.idataSource.HasDetailRecords(page, TableName ) && this.dataSource.CascadingDeletes == CascadingDeleteOption.noMasterDelete)
 				{
 					clientAction = ClientAction.ecaCancel;
 				}
@@ -2222,7 +2222,7 @@ namespace Elrevia.Data.Web
 				{
 					clientAction = ClientAction.ecaCancel;
 				}
-				else if (this.idataSource.HasDetailRecords(page, TableName ) && this.dataSource.CascadingDeletes != 0)
+				else if (this.idataSource.HasDetailRecords(page, TableName ) && this.dataSource.CascadingDeletes == CascadingDeleteOption.noMasterDelete)
 				{
 					clientAction = ClientAction.ecaCancel;
 				}

@@ -105,14 +105,14 @@ namespace Elrevia.Data.Web.Tests
             Assert.DoesNotContain("Lamp Y", Grid(s));
         }
 
-        // Job 4: Insert shows an empty record; the values posted with the next navigation fill it.
+        // Job 4: Insert shows an empty record with the next ID; the values posted with the next navigation fill it.
         [Fact]
         public void InsertedCustomerTakesTheNextPostsValues()
         {
             var s = Open();
             s.Click("Customers:Insert");
             Assert.Equal("", s.Value("NameBox"));
-            Assert.Contains("<span id=\"IdLabel\"></span>", Ok(s));
+            Assert.Contains("<span id=\"IdLabel\">4</span>", Ok(s));
             s.Click("Customers:Prev", Set("NameBox", "Dora Dean"));
             Assert.Equal("Carla Cook", s.Value("NameBox"));
             s.Click("Customers:Last");
@@ -130,10 +130,9 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal("Carla Cook", s.Value("NameBox"));
             Assert.Null(s.Value("OrdersGrid$ctl02$ctl04"));
             Ok(s);
-            s.Click("Customers:First");
             s.Click("Customers:Delete");
             Assert.Equal("Bruno Baker", s.Value("NameBox"));
-            s.Click("Customers:First");
+            s.Click("Customers:Last");
             Assert.Equal("Bruno Baker", s.Value("NameBox"));
             Ok(s);
         }

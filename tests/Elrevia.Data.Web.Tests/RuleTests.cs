@@ -38,10 +38,14 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal(0, u.Row("Customers"));
         }
 
+        // With noMasterDelete (the default) a master row with detail rows is kept; the other options let it go.
         [Fact]
-        public void DeleteOnAnEmptyTableAndInsertIntoASortedViewAreCancelled()
+        public void DeleteOnAnEmptyTableOrAMasterWithDetailsAndInsertIntoASortedViewAreCancelled()
         {
             var u = new User();
+            u.Post("Customers:Delete");                               // Alice has orders
+            u.Post("Customers:_DeleteRow=0");
+            Assert.False(u.Source.HasDelta(u.Page, "Customers"));
             u.Post("Customers:Last");                                 // Carla: no orders
             Assert.Equal(0, u.Count("Orders"));
             Assert.Equal(-1, u.Row("Orders"));
@@ -50,6 +54,11 @@ namespace Elrevia.Data.Web.Tests
             Assert.False(u.Source.HasDelta(u.Page, "Orders"));
             Assert.Equal(-1, u.Row("Orders"));
             Assert.Empty(u.Source.GetErrors(u.Page));
+
+            var cascade = new User();
+            cascade.Setup = ds => ds.CascadingDeletes = CascadingDeleteOption.serverCascadeDelete;
+            cascade.Post("Customers:Delete");
+            Assert.Equal("Bruno Baker", cascade.Value("Customers", "Name"));
 
             var sorted = new User(() => new DataView(User.Data().Tables["Customers"], "", "Name DESC", DataViewRowState.CurrentRows));
             Assert.Equal("Carla Cook", sorted.Value("Customers", "Name"));
@@ -140,6 +149,18 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal("Chair", u.Value("Orders", "Item"));
         }
 
+        // A table of no data set is shown, moved through and edited as one of a data set.
+        [Fact]
+        public void ATableOfNoDataSetIsASource()
+        {
+            var u = new User(() => User.Data().Tables["Customers"].Copy());
+            Assert.Equal("Alice Archer", u.Value("Customers", "Name"));
+            u.Post("Customers:Next", "NameBox=Alf", "DBWid_NameBox=Customers:Name");
+            Assert.Equal("Bruno Baker", u.Value("Customers", "Name"));
+            u.Post("Customers:Prev");
+            Assert.Equal("Alf", u.Value("Customers", "Name"));
+        }
+
         // The detail table is the current master row's children; its count and row follow the master.
         [Fact]
         public void DetailViewIsTheCurrentMastersChildren()
@@ -194,12 +215,28 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal(40.0, Agg(u, AggType.aggMin, true));
             Assert.Equal(210.0, Agg(u, AggType.aggMax, true));
 
-            u = new User(() => { var ds = User.Data(); ds.Tables["Orders"].Rows[0]["Amount"] = DBNull.Value; return ds; });
-            Assert.Equal(345.5, Agg(u, AggType.aggSum, false));
+            u = new User(() => { var ds = User.Data(); ds.Tables["Orders"].Rows[3]["Amount"] = DBNull.Value; return ds; });
+            Assert.Equal(325.5, Agg(u, AggType.aggSum, false));
             Assert.Equal(3, Agg(u, AggType.aggCount, true));
             Assert.Equal(4, Agg(u, AggType.aggCount, false));
-            Assert.Equal(345.5 / 3, Agg(u, AggType.aggAvg, true));
-            Assert.Equal(345.5 / 4, Agg(u, AggType.aggAvg, false));
+            Assert.Equal(325.5 / 3, Agg(u, AggType.aggAvg, true));
+            Assert.Equal(325.5 / 4, Agg(u, AggType.aggAvg, false));
+            Assert.Equal(210.0, Agg(u, AggType.aggMax, true));
+            Assert.Equal(40.0, Agg(u, AggType.aggMin, true));             // the empty amount comes last
+        }
+
+        // The rows after a deleted one are still counted.
+        [Fact]
+        public void AggregatesLeaveOutOnlyTheDeletedRows()
+        {
+            var u = new User();
+            u.Post("Orders:_DeleteRow=0");                              // Lamp
+            Assert.Equal(345.5, Agg(u, AggType.aggSum, true));
+            Assert.Equal(60.0, Agg(u, AggType.aggMin, true));
+            u.Post("Orders:_DeleteRow=0");                              // Chair
+            Assert.Equal(270.0, Agg(u, AggType.aggSum, true));
+            Assert.Equal(2, Agg(u, AggType.aggCount, true));
+            Assert.Equal(60.0, Agg(u, AggType.aggMin, true));
             Assert.Equal(210.0, Agg(u, AggType.aggMax, true));
         }
 
@@ -229,6 +266,29 @@ namespace Elrevia.Data.Web.Tests
             auto.Post("DBWid_NameBox=Customers:Name", "NameBox=Alf");
             Assert.Equal("Alf", applied.Tables["Customers"].Rows[0]["Name"]);
             Assert.False(auto.Source.HasDelta(auto.Page, ""));
+        }
+
+        // A pending order without its OrderID: the grid and the aggregates still show it, and an
+        // apply that breaks the schema is an error naming the column; the changes stay.
+        [Fact]
+        public void PendingRowWithoutItsKeyIsShownAndItsApplyIsAnError()
+        {
+            var u = new User();
+            bool applied = false;
+            u.Setup = ds => ds.OnApplyChanges += (sender, e) => applied = true;
+            u.Post("Customers:Next");
+            u.Post("Orders:Insert");
+            u.Post("Orders:First", "ItemBox=Vase", "DBWid_ItemBox=Orders:Item", Amount, "AmountBox=12.5");
+            u.Post("Orders:_DeleteRow=1");                              // Mirror
+            Assert.Equal(new[] { "Rug", "Vase" }, u.Shown("Orders", "Item"));
+            Assert.Equal(132.5, Agg(u, AggType.aggSum, true));
+            u.Post("Orders:ApplyToServer");
+            Assert.False(applied);
+            Assert.Contains("Error in column OrderID, Orders", u.Source.GetErrors(u.Page).Cast<string>());
+            Assert.True(u.Source.HasDelta(u.Page, "Orders"));
+            u.Post("Customers:Prev");
+            u.Post("Customers:Next");
+            Assert.Equal(new[] { "Rug", "Vase" }, u.Shown("Orders", "Item"));
         }
 
         [Fact]

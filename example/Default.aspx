@@ -22,8 +22,10 @@ Find: <asp:TextBox ID="FindBox" runat="server" /> <asp:Button ID="FindButton" ru
 <tr><td>Picture</td><td><elr:DBWebImage ID="PictureImage" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Picture" />
 <elr:DBWebImage ID="PictureUrlImage" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="PictureUrl" />
 <elr:DBWebImage ID="PictureCacheImage" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Picture" UseCacheFile="true" /></td></tr>
-<tr><td>Sound</td><td><elr:DBWebSound ID="SoundPlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Sound" /></td></tr>
-<tr><td>Video</td><td><elr:DBWebVideo ID="VideoPlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Video" /></td></tr>
+<tr><td>Sound</td><td><elr:DBWebSound ID="SoundPlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Sound" />
+<elr:DBWebSound ID="SoundCachePlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Sound" UseCacheFile="true" /></td></tr>
+<tr><td>Video</td><td><elr:DBWebVideo ID="VideoPlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Video" />
+<elr:DBWebVideo ID="VideoCachePlayer" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Customers" ColumnName="Video" UseCacheFile="true" /></td></tr>
 </table>
 <h2>Orders</h2>
 <elr:DBWebNavigator ID="OrdersNavigator" runat="server" DBDataSource='<%# DBWebDataSource1 %>' TableName="Orders" />

@@ -316,29 +316,30 @@ namespace Elrevia.Data.Web
                 return s2 == "";
             }
 
-            // Matching is a substring search in the TrueValues resource, so a fragment of a listed
-            // word also counts as true.
-            String TrueString = BdwResources.GetString("TrueValues");
-            if (TrueString.IndexOf(s1.ToLower()) >= 0)
+            // A true value is one of the comma-separated words of the TrueValues resource, not a
+            // fragment of one.
+            String TrueString = "," + BdwResources.GetString("TrueValues") + ",";
+            if (TrueString.IndexOf("," + s1.ToLower() + ",") >= 0)
             {
                 //Treu on True
-                return TrueString.IndexOf(s2.ToLower()) >= 0;
+                return TrueString.IndexOf("," + s2.ToLower() + ",") >= 0;
             }
 
             //False on anything but blank or true
-            return (s2 != "") && (TrueString.IndexOf(s2.ToLower()) < 0);
+            return (s2 != "") && (TrueString.IndexOf("," + s2.ToLower() + ",") < 0);
         }
 
         /// <summary>
-        /// Null or empty is false; otherwise true only if the lowercased text occurs in TrueValues.
+        /// Null or empty is false; otherwise true only if the lowercased text is one of the words
+        /// in TrueValues.
         /// </summary>
         protected static bool ConvertToBoolean(String s)
         {
             if (ClassUtils.IsEmpty(s))
                 return false;
 
-            String TrueString = BdwResources.GetString("TrueValues");
-            return TrueString.IndexOf(s.ToLower()) >= 0;
+            String TrueString = "," + BdwResources.GetString("TrueValues") + ",";
+            return TrueString.IndexOf("," + s.ToLower() + ",") >= 0;
         }
 
         /// <summary>
@@ -636,6 +637,32 @@ namespace Elrevia.Data.Web
         }
 
         /// <summary>
+        /// A random part kept in the session that the blob controls put into their cache file
+        /// names in place of the session ID, which must not show in a public file name or URL.
+        /// </summary>
+        public static String GetCacheFileKey(Page page)
+        {
+            object key = page.Session["_ElreviaCacheFileKey"];
+            if (key == null)
+            {
+                key = Guid.NewGuid().ToString("N");
+                page.Session["_ElreviaCacheFileKey"] = key;
+            }
+            return Convert.ToString(key);
+        }
+
+        /// <summary>
+        /// True for a cache file of this session (its name is the prefix and the session's key)
+        /// and for one of a session that has ended, not written for longer than the session
+        /// timeout. The files of other live sessions are kept.
+        /// </summary>
+        public static bool IsOldCacheFile(Page page, FileInfo file, String prefix)
+        {
+            return file.Name.StartsWith(prefix + GetCacheFileKey(page)) ||
+                (file.LastWriteTimeUtc < DateTime.UtcNow.AddMinutes(-page.Session.Timeout));
+        }
+
+        /// <summary>
         /// Key layout: type + table + ":_:" + row/key + "," + column + "_pr_", e.g.
         /// "DbxDeltaOrders:_:3,2_pr_".
         /// </summary>
@@ -774,7 +801,7 @@ namespace Elrevia.Data.Web
             System.Collections.ArrayList parentArrayList = ClassUtils.AddParentRows(tempKey);
 
             int iEpr = sKey.IndexOf("_epr_");
-            if (iEpr + 1 < sKey.Length)
+            if (iEpr + "_epr_".Length < sKey.Length)
                 sOldValue = sKey.Substring(iEpr + "_epr_".Length);
             else
                 sOldValue = null;

@@ -136,28 +136,28 @@ namespace Elrevia.Data.Web
                             WebControl webControl = context.Instance as WebControl;
                             listBox.IsAggregateControl = context.Instance is Elrevia.Data.Web.DBWebAggregateControl;
                         
-                            // For memos the shared limit list is rebuilt on each edit. It is never
-                            // cleared for other controls, so the memo limits stay on this editor
-                            // instance afterwards.
+                            // For memos a limit list of their own is built on each edit, so the
+                            // editor's shared list stays as it was for the other controls.
+                            ArrayList limitTypesTo = LimitTypesTo;
                             if (webControl is DBWebMemo)
                             {
-                                FLimitTypesTo.Clear();
-                                FLimitTypesTo.Add(LimitTypesChar);
+                                limitTypesTo = new ArrayList();
+                                limitTypesTo.Add(LimitTypesChar);
 
                                 if ((webControl as DBWebMemo).ValidColumnType == AcceptColumnType.actTextBlobAndString)
-                                    FLimitTypesTo.Add(LimitTypesStr);
+                                    limitTypesTo.Add(LimitTypesStr);
                             }
 
                             // Aggregate controls take neither the limit nor the exclusion list;
                             // the aggregate type alone steers the filtering.
                             if (listBox.IsAggregateControl)
                                 listBox.AggregateType = (context.Instance as DBWebAggregateControl).AggregateType;
-                            else if( LimitTypesTo.Count > 0)
+                            else if( limitTypesTo.Count > 0)
                             {
                                 // Limit possible choices to those types only
-                                for( int i = 0; i < LimitTypesTo.Count; i++)
+                                for( int i = 0; i < limitTypesTo.Count; i++)
                                 {
-                                    listBox.LimitType.Add(LimitTypesTo[i]);
+                                    listBox.LimitType.Add(limitTypesTo[i]);
                                 }
                             }
                             else if( ExcludeTypes.Count > 0)
@@ -346,11 +346,12 @@ namespace Elrevia.Data.Web
         /// <summary>
         /// Buttons get their data source from the navigation extender entry whose button has the
         /// same ID. The break only leaves the inner loop, so a match in a later extender overrides
-        /// an earlier one, and with no match the previous dataSource is kept.
+        /// an earlier one, and with no match there is no data source.
         /// </summary>
         private void SetDataSourceForExtender(ITypeDescriptorContext context)
         {
             Button button = context.Instance as Button;
+            dataSource = null;
             
             for( int i = 0; i < context.Container.Components.Count; i++ )
             {
@@ -361,7 +362,7 @@ namespace Elrevia.Data.Web
                     for (int j = 0; j < dBWebNavigationExtender.NavObjects.Count; j++)
                     {
                         DBWebNavObject dBWebNavObject = dBWebNavigationExtender.NavObjects[j];
-                        if (dBWebNavObject.Button.ID == button.ID)
+                        if (dBWebNavObject.Button != null && dBWebNavObject.Button.ID == button.ID)
                         {
                             dataSource = dBWebNavObject.DBDataSource;
                             break;
@@ -535,6 +536,7 @@ namespace Elrevia.Data.Web
                 }
             }
 
+            openFileDialog.Dispose();
             return value;
         }
 

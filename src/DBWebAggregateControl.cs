@@ -209,7 +209,7 @@ namespace Elrevia.Data.Web
 					string retvalue = "";
 
 					// An unfit or missing column, another kind of source, or a null result shows
-					// an empty string.
+					// an empty string. A text column's minimum or maximum is shown as text.
 					DataColumn column = GetColumn();
 					if ((column != null) && ClassUtils.CheckColumnTypeForAggregate(column, FAggregateType) &&
 						(IColumnLink.DBDataSource is DBWebDataSource))
@@ -220,7 +220,7 @@ namespace Elrevia.Data.Web
 							retvalue = Convert.ToString(aggValue);
 					}
 
-					Text = retvalue;
+					Text = HttpUtility.HtmlEncode(retvalue);
 
 					// The second bind exposes the fresh Text to binding expressions.
 					base.DataBind();

@@ -125,8 +125,9 @@ namespace Elrevia.Data.Web
             this.Page, IColumnLink.TableName, IColumnLink.ColumnName);
           if (obj!=null) {
             string val = obj.ToString();
-            String trueValues = BdwResources.GetString("TrueValues");
-            if (val==null || trueValues.IndexOf(val.ToLower())>=0)
+            // The value must be one of the comma-separated true values, not a part of one.
+            String trueValues = "," + BdwResources.GetString("TrueValues") + ",";
+            if (val==null || trueValues.IndexOf("," + val.ToLower() + ",")>=0)
               Checked = true;
           }
           base.DataBind();

@@ -69,10 +69,9 @@ namespace Elrevia.Data.Web {
 				else if (value == FDBDataSource && value != null)
 					return;
 
-				if (value == null && FDBDataSource != null)
+				if (FDBDataSource != null)
 				{
-					// Only a switch to null unregisters from the old source; moving to a different
-					// non-null source leaves the control registered with the old one.
+					// A switch to null or to another source unregisters from the old source.
 					FDBDataSource.RemoveControl(this.control);
 				}
 

@@ -363,6 +363,24 @@ namespace Elrevia.Data.Web {
 			base.OnCancelCommand(e);
 		}
 
+		/// <summary>
+		/// A bound cell shows its column's value as text, not as markup. Cells of button, link and
+		/// template columns hold controls, and "&amp;nbsp;" stands for an empty value.
+		/// </summary>
+		protected override void OnItemDataBound(DataGridItemEventArgs e)
+		{
+			if (e.Item.ItemType == ListItemType.Item || e.Item.ItemType == ListItemType.AlternatingItem ||
+				e.Item.ItemType == ListItemType.SelectedItem)
+			{
+				for (int i = 0; i < e.Item.Cells.Count; i++)
+				{
+					if (e.Item.Cells[i].Controls.Count == 0 && e.Item.Cells[i].Text != "&nbsp;")
+						e.Item.Cells[i].Text = HttpUtility.HtmlEncode(e.Item.Cells[i].Text);
+				}
+			}
+			base.OnItemDataBound(e);
+		}
+
 		protected override void OnDeleteCommand(DataGridCommandEventArgs e)
 		{
 			// adjust item index for paging, webgrid does not do it
@@ -567,6 +585,7 @@ namespace Elrevia.Data.Web {
 				FDataGrid.EditItemIndex = 0;
 
 				FDataGrid.DataSource = this.dt;
+				SetGridProps();
 				FDataGrid.DataBind();
 				FDataGrid.RenderControl(output);
 			}

@@ -59,8 +59,8 @@ namespace Elrevia.Data.Web {
         }
         /// <summary>
         /// Builds a file name unique per control, session, parent row and image index, for example
-        /// "_BrlndImg" + "Image1" + session id + "3_" + "0" when the parent row is 3. It then sets
-        /// both the browser URL and the physical path.
+        /// "_BrlndImg" + "Image1" + the session's cache file key + "3_" + "0" when the parent row
+        /// is 3. It then sets both the browser URL and the physical path.
         /// </summary>
         protected void SetImageUrlAndFileName(int ImageIndex) {
             string path;
@@ -81,7 +81,7 @@ namespace Elrevia.Data.Web {
                     }
                 }
                 path = Page.Request.PhysicalApplicationPath;
-                BaseImgName = (TempImgFile + this.ID + System.Convert.ToString(this.Page.Session.SessionID) + fileNameBreaker + System.Convert.ToString(ImageIndex));
+                BaseImgName = (TempImgFile + this.ID + ClassUtils.GetCacheFileKey(this.Page) + fileNameBreaker + System.Convert.ToString(ImageIndex));
                 // The file written for this control on an earlier request is removed before a new
                 // name is picked, so each session keeps at most one file per control.
                 object oldFileName = Page.Session[(this.ID + "ElreviaImageFile")];
@@ -99,13 +99,13 @@ namespace Elrevia.Data.Web {
                 }
             }
             // At design time the URL points at the local file. At run time it points at the file
-            // under the application root over plain http.
+            // under the application root, over the request's own scheme.
             if (ClassUtils.IsDesignTime(Page)) {
                 this.imageUrl = ("file:///" + path + this.physicalImageFile);
                 this.physicalImageFile = (path + this.physicalImageFile);
             }
             else {
-                this.imageUrl = ("http://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + this.physicalImageFile);
+                this.imageUrl = (Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + this.physicalImageFile);
                 this.physicalImageFile = (path + this.physicalImageFile);
                 // The physical path is stored in session so the next call, or the next request,
                 // can delete this file.
@@ -215,8 +215,8 @@ namespace Elrevia.Data.Web {
         void System.Web.UI.IPostBackDataHandler.RaisePostDataChangedEvent() {
         }
         /// <summary>
-        /// A first request removes every temp file whose name starts with this control's prefix,
-        /// including files from other sessions.
+        /// A first request removes this session's temp files of this control, and those that
+        /// ended sessions left behind.
         /// </summary>
         protected override void OnPreRender(System.EventArgs args) {
             base.OnPreRender(args);
@@ -231,7 +231,9 @@ namespace Elrevia.Data.Web {
             if (((imgKey != null) 
                         && (imgKey == this.ID))) {
                 Object iBytes = this.Page.Session["Img_" + this.ID];
-                this.Page.Response.BinaryWrite(((byte[])(iBytes)));
+                if ((iBytes != null)) {
+                    this.Page.Response.BinaryWrite(((byte[])(iBytes)));
+                }
                 this.Page.Response.End();
             }
             else if ((imgKey == null)) {
@@ -438,7 +440,7 @@ namespace Elrevia.Data.Web {
                                     this.Page.Session.Add(("Img_" + this.ID), blobData);
                                     // The URL is the current page plus this control's id.
                                     // OnPreRender answers that request from the session bytes.
-                                    this.ImageUrl = ("http://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
+                                    this.ImageUrl = (Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
                                 }
                             }
                         }
@@ -479,7 +481,7 @@ namespace Elrevia.Data.Web {
         }
         /// <summary>
         /// Only the design-time file is removed here. At run time, files are removed by name prefix
-        /// or through the session entry.
+        /// and age, or through the session entry.
         /// </summary>
         private void DeleteTempFile() {
             if (ClassUtils.IsDesignTime(Page)) {
@@ -490,7 +492,9 @@ namespace Elrevia.Data.Web {
             System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(Page.Request.PhysicalApplicationPath);
             System.IO.FileInfo[] files = dir.GetFiles((TempImgFile + this.ID + "*"));
             foreach (System.IO.FileInfo file in files) {
-                this.DeleteFile(file.FullName);
+                if (ClassUtils.IsOldCacheFile(this.Page, file, (TempImgFile + this.ID))) {
+                    this.DeleteFile(file.FullName);
+                }
             }
         }
     }

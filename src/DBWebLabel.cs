@@ -171,11 +171,12 @@ namespace Elrevia.Data.Web
 					object fieldValue = IColumnLink.DBDataSource.GetColumnValue(Page, IColumnLink.TableName, IColumnLink.ColumnName);
                     string retvalue = "";
 
-                    // A null value shows as an empty string.
+                    // A null value shows as an empty string. The value is shown as text, not as
+                    // markup.
                     if (fieldValue != null)
                         retvalue = fieldValue.ToString();
 
-                    Text = retvalue;
+                    Text = HttpUtility.HtmlEncode(retvalue);
 
                     // The second bind exposes the fresh Text to binding expressions.
                     base.DataBind();

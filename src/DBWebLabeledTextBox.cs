@@ -217,6 +217,7 @@ public class DBWebLabeledTextBox : WebControl, IDBWebColumnLink, IPostBackDataHa
                 // width, splits the width in half so the caption fits beside it.
                 if (FTextBoxPortion == defaultTextBoxPortion)
                 FTextBoxPortion = "50%";
+                LabelAndTextSize();
             }
         }
         

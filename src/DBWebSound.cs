@@ -44,7 +44,7 @@ namespace Elrevia.Data.Web {
             this.ColumnLink = new DBWebColumnLink(this);
             this.IColumnLink = this.ColumnLink;
             this.bTempFileNameSet = false;
-            // Default extension, not used in the file names built below.
+            // Extension of the cache file names built below.
             this.FExtension = mp3Ext;
             this.FPanel = new Panel();
             this.FPanel.Width = ((Unit)150);
@@ -138,7 +138,7 @@ namespace Elrevia.Data.Web {
                     }
                 }
                 path = this.Page.Request.PhysicalApplicationPath;
-                BaseSoundName = (TempFile + this.ID + System.Convert.ToString(this.Page.Session.SessionID) + fileNameBreaker + System.Convert.ToString(ImageIndex));
+                BaseSoundName = (TempFile + this.ID + ClassUtils.GetCacheFileKey(this.Page) + fileNameBreaker + System.Convert.ToString(ImageIndex));
                 object oldFileName = this.Page.Session[(this.ID + "ElreviaImageFile")];
                 if ((oldFileName != null)) {
                     this.DeleteFile(System.Convert.ToString(oldFileName));
@@ -146,12 +146,13 @@ namespace Elrevia.Data.Web {
             }
             // find last copy
             int fIdx = 1;
-            this.physicalSoundFile = BaseSoundName;
-            // A name whose existing file cannot be deleted is skipped by adding a numeric suffix.
+            this.physicalSoundFile = (BaseSoundName + this.FExtension);
+            // A name whose existing file cannot be deleted is skipped by adding a numeric suffix
+            // before the extension.
             // A successful delete ends the loop on the next check.
             while ((System.IO.File.Exists((path + this.physicalSoundFile)))) {
                 if ((this.DeleteFile((path + this.physicalSoundFile)) == false)) {
-                    this.physicalSoundFile = (BaseSoundName + System.Convert.ToString(fIdx));
+                    this.physicalSoundFile = (BaseSoundName + System.Convert.ToString(fIdx) + this.FExtension);
                     fIdx = (fIdx + 1);
                 }
             }
@@ -165,7 +166,7 @@ namespace Elrevia.Data.Web {
                 this.physicalSoundFile = (path + this.physicalSoundFile);
             }
             else {
-                this.SoundUrl = ("http://" + this.Page.Request.Url.Authority + this.Page.Request.ApplicationPath.TrimEnd('/') + "/" + this.physicalSoundFile);
+                this.SoundUrl = (this.Page.Request.Url.Scheme + "://" + this.Page.Request.Url.Authority + this.Page.Request.ApplicationPath.TrimEnd('/') + "/" + this.physicalSoundFile);
                 this.physicalSoundFile = (path + this.physicalSoundFile);
                 // The physical path is stored so a later call can delete this file before writing
                 // a new one.
@@ -272,7 +273,8 @@ namespace Elrevia.Data.Web {
         void System.Web.UI.IPostBackDataHandler.RaisePostDataChangedEvent() {
         }
         /// <summary>
-        /// A first request deletes every file matching this control's prefix, across all sessions.
+        /// A first request deletes this session's files of this control, and those that ended
+        /// sessions left behind.
         /// </summary>
         protected override void OnPreRender(System.EventArgs args) {
             base.OnPreRender(args);
@@ -286,7 +288,9 @@ namespace Elrevia.Data.Web {
             if (((imgKey != null) 
                         && (imgKey == this.ID))) {
                 Object iBytes = this.Page.Session["Snd_" + this.ID];
-                this.Page.Response.BinaryWrite(((byte[])(iBytes)));
+                if ((iBytes != null)) {
+                    this.Page.Response.BinaryWrite(((byte[])(iBytes)));
+                }
                 this.Page.Response.End();
             }
             else if ((imgKey == null)) {
@@ -409,7 +413,7 @@ namespace Elrevia.Data.Web {
                                 }
                                 else {
                                     this.Page.Session.Add(("Snd_" + this.ID), blobData);
-                                    this.SoundUrl = ("http://" + this.Page.Request.Url.Authority + this.Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
+                                    this.SoundUrl = (this.Page.Request.Url.Scheme + "://" + this.Page.Request.Url.Authority + this.Page.Request.Url.AbsolutePath + "?elreviaimageid=" + this.ID);
                                 }
                             }
                         }
@@ -457,7 +461,9 @@ namespace Elrevia.Data.Web {
             System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(this.Page.Request.PhysicalApplicationPath);
             System.IO.FileInfo[] files = dir.GetFiles((TempFile + this.ID + "*"));
             foreach (System.IO.FileInfo file in files) {
-                this.DeleteFile(file.FullName);
+                if (ClassUtils.IsOldCacheFile(this.Page, file, (TempFile + this.ID))) {
+                    this.DeleteFile(file.FullName);
+                }
             }
         }
         /// <summary>

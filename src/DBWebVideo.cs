@@ -145,26 +145,26 @@ namespace Elrevia.Data.Web
 				}
 
 				FilePath= Page.Request.PhysicalApplicationPath;
-				// The name joins the control ID, session ID, parent row and image index, so each
-				// session and row gets its own file. The prefix TempFile + ID is also the pattern
-				// DeleteTempFiles matches on.
-				PhysicalCreateFile = TempFile + ID + Convert.ToString(Page.Session.SessionID) + sParentRow + Convert.ToString(ImageIndex);
+				// The name joins the control ID, the session's cache file key, parent row and image
+				// index, so each session and row gets its own file. The prefix TempFile + ID is also
+				// the pattern DeleteTempFiles matches on.
+				PhysicalCreateFile = TempFile + ID + ClassUtils.GetCacheFileKey(Page) + sParentRow + Convert.ToString(ImageIndex);
 				// Clear out any existing file name
 				object oldFileName = Page.Session[ID+"ElreviaImageFile"];
 				if(oldFileName != null)
 					DeleteFile(Convert.ToString(oldFileName));
 			}
 			int i = 1;
-			physicalMoveFile = PhysicalCreateFile;
+			physicalMoveFile = PhysicalCreateFile + FExtension;
 			
 			// Loops until no file sits at the chosen name. A failed delete moves to the next
-			// suffixed name, e.g. "..._3" then "..._31" then "..._32". A file that is deleted
-			// keeps the same name for the next check.
+			// suffixed name, e.g. "..._3.mpg" then "..._31.mpg" then "..._32.mpg". A file that is
+			// deleted keeps the same name for the next check.
 			while(System.IO.File.Exists(FilePath + physicalMoveFile))
 			{
 				if(DeleteFile(FilePath + physicalMoveFile) == false)
 				{
-					physicalMoveFile = PhysicalCreateFile + Convert.ToString(i);
+					physicalMoveFile = PhysicalCreateFile + Convert.ToString(i) + FExtension;
 					i++;
 				}
 			}
@@ -181,7 +181,7 @@ namespace Elrevia.Data.Web
 			}
 			else
 			{
-				this.SoundUrl = "http://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + physicalMoveFile;
+				this.SoundUrl = Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + physicalMoveFile;
 				physicalMoveFile = FilePath + physicalMoveFile;
 				// The file path is kept in the session so the next call for this control can
 				// delete the previous file.
@@ -301,7 +301,8 @@ namespace Elrevia.Data.Web
 				if(sElreviaImageID == this.ID)
 				{
 					object oImageByteArray = Page.Session["Snd_" + this.ID];
-					Page.Response.BinaryWrite((byte[])oImageByteArray);
+					if(oImageByteArray != null)
+						Page.Response.BinaryWrite((byte[])oImageByteArray);
 					Page.Response.End();
 					return;
 				}
@@ -424,7 +425,7 @@ namespace Elrevia.Data.Web
 								Page.Session["Snd_" + ID] = dataBlob;
 								// Points back to this page. OnPreRender then answers that request
 								// with the bytes stored under "Snd_" + ID.
-								SoundUrl = "http://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + ID;
+								SoundUrl = Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + ID;
 							}
 						}
 					}
@@ -471,10 +472,12 @@ namespace Elrevia.Data.Web
 		private void DeleteTempFiles()
 		{
 			DirectoryInfo info = new DirectoryInfo(Page.Request.PhysicalApplicationPath);
-			// Matches every temp file this control made, across all sessions and indexes.
+			// Matches every temp file this control made, across all sessions and indexes; only
+			// this session's and those that ended sessions left behind are deleted.
 			FileInfo[] files = info.GetFiles(TempFile + ID + "*");
 			foreach(FileInfo file in files)
-				DeleteFile(file.FullName);
+				if(ClassUtils.IsOldCacheFile(Page, file, TempFile + ID))
+					DeleteFile(file.FullName);
 		}
 		
 		protected String Text
@@ -587,8 +590,8 @@ namespace Elrevia.Data.Web
 					}
 					catch
 					{
+						// Not on this instance: the next one is tried.
 						entry.Close();
-						return null;
 					}
 				}
 			}

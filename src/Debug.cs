@@ -31,6 +31,8 @@ namespace Elrevia.Data.Web
 		{		
 			if (o is DataView)
 			{
+				if ((o as DataView).Table == null)
+					return -1;
 				int returnvalue = (o as DataView).Count;
 				if (returnvalue != (o as DataView).Table.Rows.Count)
 					returnvalue = (o as DataView).Table.Rows.Count;

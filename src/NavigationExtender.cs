@@ -224,10 +224,23 @@ namespace Elrevia.Data.Web
 			for (int i = 0; i < m_items.Count; ++i)
 			{
 				DBWebNavObject item = m_items[i] as DBWebNavObject;
-				if (item.Button.ID == value.ID) return i;
+				if (item.Button != null && item.Button.ID == value.ID) return i;
 			}
 			return -1;
 		}	
+		/// <summary>
+		/// The first entry for the table, the name compared as _cultureAwareCompare does; -1 for
+		/// none. The string indexer finds its entry through this.
+		/// </summary>
+		private int IndexOf(string tableName)
+		{
+			for (int i = 0; i < m_items.Count; ++i)
+			{
+				if (_cultureAwareCompare(((DBWebNavObject)m_items[i]).TableName, tableName) == 0)
+					return i;
+			}
+			return -1;
+		}
 		/// <summary>
 		/// Matches by reference, so an equal but separate DBWebNavObject is not found and this
 		/// returns -1.
@@ -389,11 +402,11 @@ namespace Elrevia.Data.Web
 			{
 				navObject = (DBWebNavObject)FNavObjects[i];
 				// Entries created by SetTableName or SetDBDataSource alone keep the action None
-				// and are skipped here. So are entries with an empty table name.
-				if((navObject.Actiontype != DataSetAction.None) && (!ClassUtils.IsEmpty(navObject.TableName)))
+				// and are skipped here. So are entries with an empty table name, and those without
+				// a data source to register with.
+				if((navObject.Actiontype != DataSetAction.None) && (!ClassUtils.IsEmpty(navObject.TableName)) &&
+					(navObject.DBDataSource != null))
 				{
-					// An entry that passes the check must have a non-null DBDataSource, because
-					// RegisterControl calls it directly.
 					RegisterControl(navObject.Button, navObject.Actiontype, navObject.DBDataSource, navObject.TableName);
 				}
 			}
@@ -574,7 +587,7 @@ namespace Elrevia.Data.Web
 				navObject = FNavObjects[i];
 				// Only buttons whose caption still equals oldText are renamed, so captions changed
 				// by hand are kept.
-				if(navObject.Actiontype == action && navObject.Button.Text == oldText)
+				if(navObject.Actiontype == action && navObject.Button != null && navObject.Button.Text == oldText)
 				{
 					navObject.Button.Text = newText;
 				}

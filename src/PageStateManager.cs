@@ -982,7 +982,7 @@ namespace Elrevia.Data.Web
 						this.SetRowCount( dtChild.TableName, view.Count);
 					}
 
-					if (view.Count < 0) 
+					if (view == null || view.Count < 0) 
 					{
 						this.setCurrentRow( dtChild.TableName, -1);
 					}
@@ -1111,13 +1111,13 @@ namespace Elrevia.Data.Web
 						// adjust deletes/inserts collection indexes
 						if (sKey.IndexOf("dbxDelete") > 0 )
 						{
-							this.RemoveDeletedRow(TableName, iRow);
-							this.AddDeletedRow(TableName, iRow - 1);
+							this.RemoveDeletedRow(TableName, sPeerRow);
+							this.AddDeletedRow(TableName, sPeerRow - 1);
 						}
 						else if (sKey.IndexOf("dbxInsert") > 0 )
 						{
-							this.RemoveInsertedRow(TableName, iRow);
-							this.AddInsertedRow(TableName, iRow - 1);
+							this.RemoveInsertedRow(TableName, sPeerRow);
+							this.AddInsertedRow(TableName, sPeerRow - 1);
 						}
 					}
 					else if (sPeerTable != TableName || sPeerRow != iRow)
@@ -1478,10 +1478,14 @@ namespace Elrevia.Data.Web
 						
 						this.SetDatasetUpdated( TableName, false );
 						
-						// Plain undo removes only the newest matching delta. Undo-all keeps
-						// looping.
+						// Plain undo removes only the newest matching delta, after reopening insert
+						// mode when it asked for that. Undo-all keeps looping.
 						if (this.clientAction == ClientAction.ecaUndo)
 						{
+							if (bSetState)
+							{
+								this.clientAction = ClientAction.ecaInsert;
+							}
 							break;
 						}
 
@@ -2953,7 +2957,7 @@ namespace Elrevia.Data.Web
 			int idx = s.IndexOf(AtSysError);
 			if (idx > iPrefix)
 			{
-				s = s.Substring(0, idx - 1);
+				s = s.Substring(0, idx);
 			}
 
 			if (!bExtended && FErrors.IndexOf(s) >= 0)

@@ -44,8 +44,10 @@ namespace Elrevia.Data.Web.Tests
                 DataRow row = Customer(html);
                 string picture = Url(html, "img", "src", "id=\"PictureImage\"");
                 string cached = Url(html, "img", "src", "id=\"PictureCacheImage\"");
-                string sound = Url(html, "embed", "src");
-                string video = Url(html, "image", "dynsrc");
+                string sound = Url(html, "embed", "src", "elreviaimageid=SoundPlayer");
+                string video = Url(html, "image", "dynsrc", "elreviaimageid=VideoPlayer");
+                string cachedSound = Url(html, "embed", "src", "_BrlndSndSoundCachePlayer");
+                string cachedVideo = Url(html, "image", "dynsrc", "_BrlndSndVideoCachePlayer");
                 Assert.Equal((string)row["PictureUrl"], Url(html, "img", "src", "id=\"PictureUrlImage\""));
                 Assert.StartsWith(host.BaseUrl, picture);   // the port is kept
                 Assert.Matches("^" + Regex.Escape(host.BaseUrl) + "_BrlndImgPictureCacheImage\\w+$", cached);
@@ -57,6 +59,17 @@ namespace Elrevia.Data.Web.Tests
                 Assert.Equal((byte[])row["Picture"], s.GetBytes(cached));
                 Assert.Equal((byte[])row["Picture"], s.GetBytes(picture));
                 Assert.Equal(200, s.Status);
+
+                // Cache files: no session ID in their names, the clips' own extensions, and
+                // another user's first visit leaves them in place.
+                foreach (string url in new[] { cached, cachedSound, cachedVideo })
+                    Assert.DoesNotContain(s.SessionId, url);
+                Assert.EndsWith(".mp3", cachedSound);
+                Assert.EndsWith(".mpg", cachedVideo);
+                host.NewSession().Get("Default.aspx");
+                Assert.Equal((byte[])row["Picture"], s.GetBytes(cached));
+                Assert.Equal((byte[])row["Sound"], s.GetBytes(cachedSound));
+                Assert.Equal((byte[])row["Video"], s.GetBytes(cachedVideo));
                 if (first == null) first = (byte[])row["Picture"];
                 else Assert.NotEqual(first, (byte[])row["Picture"]);
             }

@@ -111,8 +111,12 @@ namespace Elrevia.Data.Web.Tests
                 Assert.Null(host.Edit(memo, "ColumnName", "Notes"));
                 Assert.Null(host.Shown); // text blobs only, and Customers has none
                 memo.ValidColumnType = AcceptColumnType.actTextBlobAndString;
-                Assert.Equal("Notes", host.Edit(memo, "ColumnName", "Notes"));
+                var memoEditor = new MemoColumnPropEditor();
+                Assert.Equal("Notes", host.Edit(memoEditor, memo, "ColumnName", "Notes"));
                 Assert.Equal(Columns("Customers", typeof(char[]), typeof(string)), host.ShownItems);
+                // The memo's limits stay with the memo: the same editor lists a text box's columns.
+                Assert.Equal("City", host.Edit(memoEditor, tb, "ColumnName", "City"));
+                Assert.Equal(Columns("Customers", Listed), host.ShownItems);
 
                 // A table with no fitting column gives no list and keeps the value.
                 cal.TableName = "Orders";
@@ -210,6 +214,10 @@ namespace Elrevia.Data.Web.Tests
                 host.SetProperty(src, "DataSource", src.DataSource);
                 Assert.Equal(calRefreshes + 1, cald.Refreshes);
                 Assert.Equal(tbRefreshes, tbd.Refreshes);
+
+                // Clearing the source's XML file name drops the table of the controls on it.
+                host.SetProperty(src, "XMLFileName", null);
+                Assert.Null(cal.TableName);
 
                 // Removing the data source component clears the bindings of every control on it.
                 host.SetProperty(tb, "DBDataSource", src);

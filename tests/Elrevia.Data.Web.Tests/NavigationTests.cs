@@ -149,6 +149,9 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal("103", s.Value("OrdersGrid$ctl04$ctl04"));
             s.Click("Orders:Prev");
             Assert.Equal("Armchair", s.Value("OrdersGrid$ctl03$ctl06"));
+            // A cell shows its value as text, not as markup.
+            s.Click("Orders:Next", Set("OrdersGrid$ctl03$ctl06", "Arm & chair <3"));
+            Assert.Contains("<td>Arm &amp; chair &lt;3</td>", Grid(s));
             Ok(s);
         }
 

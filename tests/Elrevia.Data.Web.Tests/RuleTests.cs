@@ -123,6 +123,70 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal(new[] { "201", "202", "203" }, u.Shown("Orders", "OrderID"));
         }
 
+        // Undoing the key of a new row, entered after its insert, reopens insert mode.
+        [Fact]
+        public void UndoOfTheKeyOfANewRowReopensInsertMode()
+        {
+            var u = new User();
+            u.Post("Customers:Next");
+            u.Post("Orders:Insert");
+            u.Post("IdBox=203", "DBWid_IdBox=Orders:OrderID");
+            Assert.Null(u.Page.Session["Orders_InsertingRow"]);
+            u.Post("Orders:Undo");
+            Assert.Equal(InsertState.InsertStart, u.Page.Session["Orders_InsertingRow"]);
+        }
+
+        // Extender entries without a button (made by the designer's serializer) or without a data
+        // source are passed over; the string indexer finds an entry by its table.
+        [Fact]
+        public void ExtenderSkipsEntriesWithoutButtonOrSourceAndFindsThemByTable()
+        {
+            var ext = new DBWebNavigationExtender();
+            ext.NavObjects.Add(new DBWebNavObject());
+            var next = new System.Web.UI.WebControls.Button { ID = "NextButton" };
+            ext.SetDataSourceAction(next, DataSetAction.MoveNext);
+            ext.SetTableName(next, "Customers");
+            Assert.Equal("Customers", ext.GetTableName(next));
+            ((System.ComponentModel.ISupportInitialize)ext).EndInit();
+            Assert.Same(next, ext.NavObjects["customers"].Button);
+        }
+
+        // A column's value is shown as text by the label and by a text column's maximum; a check
+        // box is checked only by a whole true word.
+        [Fact]
+        public void ValuesShowAsTextAndOnlyATrueWordChecksABox()
+        {
+            var u = new User(() =>
+            {
+                var ds = User.Data();
+                var items = ds.Tables["Orders"].Rows;
+                items[0]["Item"] = "Zoe & Jo <3";
+                items[1]["Item"] = "";
+                items[2]["Item"] = "Yes";
+                ds.AcceptChanges();
+                return ds;
+            });
+            Assert.Equal("Zoe &amp; Jo &lt;3", Bind(u, new DBWebLabel(), "Item").Text);
+            Assert.Equal("Zoe &amp; Jo &lt;3", Bind(u, new DBWebAggregateControl { AggregateType = AggType.aggMax }, "Item").Text);
+            Assert.False(Bind(u, new DBWebCheckBox(), "Item").Checked);
+            u.Post("Orders:Next");
+            Assert.False(Bind(u, new DBWebCheckBox(), "Item").Checked);
+            u.Post("Orders:Next");
+            Assert.True(Bind(u, new DBWebCheckBox(), "Item").Checked);
+        }
+
+        // A control bound to an Orders column of the user's current request, as its DataBind shows it.
+        static T Bind<T>(User u, T control, string column) where T : System.Web.UI.WebControls.WebControl, IDBWebColumnLink
+        {
+            control.ID = column + "Control";
+            control.Page = u.Page;
+            control.DBDataSource = u.Source;
+            control.TableName = "Orders";
+            control.ColumnName = column;
+            control.DataBind();
+            return control;
+        }
+
         // Fails today: a master row's delete key (RegularizeParentRows) also holds the detail table's
         // current row, so once Orders' row differs (-1 under Carla, 0 under Bruno) IsRowDeleted no
         // longer sees the deleted customer and Last / Next reach it again.

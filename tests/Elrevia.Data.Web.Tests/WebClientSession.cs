@@ -19,6 +19,8 @@ namespace Elrevia.Data.Web.Tests
 
         public WebClientSession(string baseUrl) { baseUri = new Uri(baseUrl); }
 
+        public string SessionId => cookies.GetCookies(baseUri)["ASP.NET_SessionId"]?.Value;
+
         public string Get(string path) => Html = Encoding.UTF8.GetString(Send(new Uri(baseUri, path), null));
 
         public byte[] GetBytes(string path) => Send(new Uri(baseUri, path), null);

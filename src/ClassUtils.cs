@@ -316,24 +316,21 @@ namespace Elrevia.Data.Web
                 return s2 == "";
             }
 
-            // A true value is one of the comma-separated words of the TrueValues resource, not a
-            // fragment of one.
-            String TrueString = "," + BdwResources.GetString("TrueValues") + ",";
-            if (TrueString.IndexOf("," + s1.ToLower() + ",") >= 0)
+            if (ClassUtils.ConvertToBoolean(s1))
             {
                 //Treu on True
-                return TrueString.IndexOf("," + s2.ToLower() + ",") >= 0;
+                return ClassUtils.ConvertToBoolean(s2);
             }
 
             //False on anything but blank or true
-            return (s2 != "") && (TrueString.IndexOf("," + s2.ToLower() + ",") < 0);
+            return (s2 != "") && !ClassUtils.ConvertToBoolean(s2);
         }
 
         /// <summary>
-        /// Null or empty is false; otherwise true only if the lowercased text is one of the words
-        /// in TrueValues.
+        /// Null or empty is false; otherwise true only if the lowercased text is one of the
+        /// comma-separated words in TrueValues, not a fragment of one.
         /// </summary>
-        protected static bool ConvertToBoolean(String s)
+        public static bool ConvertToBoolean(String s)
         {
             if (ClassUtils.IsEmpty(s))
                 return false;

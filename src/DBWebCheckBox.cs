@@ -125,9 +125,7 @@ namespace Elrevia.Data.Web
             this.Page, IColumnLink.TableName, IColumnLink.ColumnName);
           if (obj!=null) {
             string val = obj.ToString();
-            // The value must be one of the comma-separated true values, not a part of one.
-            String trueValues = "," + BdwResources.GetString("TrueValues") + ",";
-            if (val==null || trueValues.IndexOf("," + val.ToLower() + ",")>=0)
+            if (val==null || ClassUtils.ConvertToBoolean(val))
               Checked = true;
           }
           base.DataBind();

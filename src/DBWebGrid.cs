@@ -372,10 +372,10 @@ namespace Elrevia.Data.Web {
 			if (e.Item.ItemType == ListItemType.Item || e.Item.ItemType == ListItemType.AlternatingItem ||
 				e.Item.ItemType == ListItemType.SelectedItem)
 			{
-				for (int i = 0; i < e.Item.Cells.Count; i++)
+				foreach (TableCell cell in e.Item.Cells)
 				{
-					if (e.Item.Cells[i].Controls.Count == 0 && e.Item.Cells[i].Text != "&nbsp;")
-						e.Item.Cells[i].Text = HttpUtility.HtmlEncode(e.Item.Cells[i].Text);
+					if (cell.Controls.Count == 0 && cell.Text != "&nbsp;")
+						cell.Text = HttpUtility.HtmlEncode(cell.Text);
 				}
 			}
 			base.OnItemDataBound(e);

@@ -2604,7 +2604,7 @@ namespace Elrevia.Data.Web
 			string sColumnName = null;
 			for (int i = 0; i < postCollection.Count; ++i)
 			{
-				string key = postCollection.GetKey(i); // aspx-facing
+				string key = postCollection.GetKey(i);
 				if (key == "DBWid_" + postKey)
 				{
 					sColumnName = postCollection.Get(i).ToString();
@@ -2693,7 +2693,7 @@ namespace Elrevia.Data.Web
 			ArrayList gridArray = new ArrayList();
 			for (int i = 0; i < postCollection.Count; ++i)
 			{
-				string key = postCollection.GetKey(i); // aspx-facing
+				string key = postCollection.GetKey(i);
 				string val = postCollection.Get(i).ToString();
 				if (key.StartsWith("DBWebDataGrid:" + TableName))
 				{

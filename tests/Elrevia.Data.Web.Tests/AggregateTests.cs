@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Elrevia.Data.Web.Tests
 {
-    // Job 9: aggregates of the current customer's order amounts.
+    // Aggregates of the current customer's order amounts.
     [Collection("host")]
     public class AggregateTests
     {

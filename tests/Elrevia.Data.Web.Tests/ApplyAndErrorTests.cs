@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Elrevia.Data.Web.Tests
 {
-    // Job 5 (apply, refresh, the user's changes file) and job 11 (errors in each ErrorOption mode).
+    // Apply, refresh, the user's changes file, and errors in each ErrorOption mode.
     [Collection("host")]
     public class ApplyAndErrorTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Elrevia.Data.Web.Tests
 {
-    // Job 10: the blob controls serve a column's bytes through the page (session) or a cache file.
+    // The blob controls serve a column's bytes through the page (session) or a cache file.
     [Collection("host")]
     public class BlobTests
     {

@@ -10,20 +10,20 @@ using Xunit;
 
 namespace Elrevia.Data.Web.Tests
 {
-    // Design time (jobs 12 and 13) through the stand-in host in stubs/DesignHost.cs. Windows
-    // Forms needs a display here: run under xvfb-run. One collection, so that the list boxes are
-    // made on one thread at a time.
+    // Design time through the stand-in host in stubs/DesignHost.cs. Windows Forms needs a display
+    // here: run under xvfb-run. One collection, so that the list boxes are made on one thread at
+    // a time.
     [CollectionDefinition("design time")]
     public class DesignTimeCollection { }
 
     [Collection("design time")]
-    public class DesignTimeJobTests
+    public class DesignTimeTests
     {
         internal static readonly string XmlPath = FindXml();
 
         static string FindXml()
         {
-            string dir = Path.GetDirectoryName(new Uri(typeof(DesignTimeJobTests).Assembly.CodeBase).LocalPath);
+            string dir = Path.GetDirectoryName(new Uri(typeof(DesignTimeTests).Assembly.CodeBase).LocalPath);
             while (dir != null && !File.Exists(Path.Combine(dir, "example", "Customers.xml")))
                 dir = Path.GetDirectoryName(dir);
             return Path.Combine(dir ?? throw new InvalidOperationException("example/Customers.xml not found"), "example", "Customers.xml");
@@ -63,7 +63,7 @@ namespace Elrevia.Data.Web.Tests
         static readonly Type[] Listed = { typeof(int), typeof(string), typeof(bool), typeof(DateTime), typeof(double) };
 
         [Fact]
-        public void Job12_PropertyEditorsListTablesColumnsLookupsAndDataSources()
+        public void PropertyEditorsListTablesColumnsLookupsAndDataSources()
         {
             using (var host = new DesignHost())
             {
@@ -149,7 +149,7 @@ namespace Elrevia.Data.Web.Tests
         }
 
         [Fact]
-        public void Job13_ControlDesignersRenderDataAndFollowSourceTableAndColumn()
+        public void ControlDesignersRenderDataAndFollowSourceTableAndColumn()
         {
             using (var host = new DesignHost())
             {
@@ -237,7 +237,7 @@ namespace Elrevia.Data.Web.Tests
         }
     }
 
-    // Rules behind job 12 and 13: the column filtering of InitColumnList, the table list, and
+    // Rules behind the editors and designers: the column filtering of InitColumnList, the table list, and
     // what a removed or changed component takes from a control.
     [Collection("design time")]
     public class DesignTimeRuleTests

@@ -3,7 +3,8 @@ using Xunit;
 
 namespace Elrevia.Data.Web.Tests
 {
-    // Jobs 2, 3, 4, 6, 7, 8 through real requests to the example page (Default.aspx over Customers.xml).
+    // Navigation, editing, insert and delete, the grid, lookups and master/detail through real
+    // requests to the example page (Default.aspx over Customers.xml).
     [Collection("host")]
     public class NavigationTests
     {
@@ -40,7 +41,7 @@ namespace Elrevia.Data.Web.Tests
             return html.Substring(i, html.IndexOf("</table>", i) - i);
         }
 
-        // Job 2: the navigator's buttons; Prev on the first row stays there.
+        // The navigator's buttons; Prev on the first row stays there.
         [Fact]
         public void NavigatorMovesThroughTheCustomers()
         {
@@ -59,7 +60,7 @@ namespace Elrevia.Data.Web.Tests
             Ok(s);
         }
 
-        // Job 2: buttons registered through DBWebNavigationExtender, and a LocateObject.
+        // Buttons registered through DBWebNavigationExtender, and a LocateObject.
         [Fact]
         public void ExtenderButtonsMoveAndFindLocatesByPartialName()
         {
@@ -73,7 +74,7 @@ namespace Elrevia.Data.Web.Tests
             Ok(s);
         }
 
-        // Job 3: a posted value is kept across navigation; Undo drops the last change, UndoAll all.
+        // A posted value is kept across navigation; Undo drops the last change, UndoAll all.
         [Fact]
         public void EditSurvivesNavigationAndUndoDropsIt()
         {
@@ -92,7 +93,7 @@ namespace Elrevia.Data.Web.Tests
             Ok(s);
         }
 
-        // Job 3: the grid's Cancel drops the cell value posted with it.
+        // The grid's Cancel drops the cell value posted with it.
         [Fact]
         public void GridCancelDropsThePostedCell()
         {
@@ -105,7 +106,7 @@ namespace Elrevia.Data.Web.Tests
             Assert.DoesNotContain("Lamp Y", Grid(s));
         }
 
-        // Job 4: Insert shows an empty record with the next ID; the values posted with the next navigation fill it.
+        // Insert shows an empty record with the next ID; the values posted with the next navigation fill it.
         [Fact]
         public void InsertedCustomerTakesTheNextPostsValues()
         {
@@ -120,7 +121,7 @@ namespace Elrevia.Data.Web.Tests
             Ok(s);
         }
 
-        // Job 4: Delete on a table without rows does nothing; a deleted customer is no longer reached.
+        // Delete on a table without rows does nothing; a deleted customer is no longer reached.
         [Fact]
         public void DeleteDropsTheRowAndDoesNothingOnAnEmptyTable()
         {
@@ -137,7 +138,7 @@ namespace Elrevia.Data.Web.Tests
             Ok(s);
         }
 
-        // Job 6: Select moves the edit row; a cell posted with a navigation is kept.
+        // Select moves the edit row; a cell posted with a navigation is kept.
         [Fact]
         public void GridSelectsARowAndKeepsAnEditedCell()
         {
@@ -155,7 +156,7 @@ namespace Elrevia.Data.Web.Tests
             Ok(s);
         }
 
-        // Job 6: Delete takes the row out of the grid; the pager shows the next page.
+        // Delete takes the row out of the grid; the pager shows the next page.
         [Fact]
         public void GridDeletesARowAndPages()
         {
@@ -172,7 +173,7 @@ namespace Elrevia.Data.Web.Tests
             Assert.DoesNotContain("Lamp", Grid(s));
         }
 
-        // Job 7: a new choice in a lookup list is kept for the row.
+        // A new choice in a lookup list is kept for the row.
         [Fact]
         public void LookupListKeepsANewChoice()
         {
@@ -184,7 +185,7 @@ namespace Elrevia.Data.Web.Tests
             Ok(s);
         }
 
-        // Job 8: the grid follows the customer; an order inserted under Bruno stays his.
+        // The grid follows the customer; an order inserted under Bruno stays his.
         [Fact]
         public void DetailFollowsTheMasterAndKeepsItsInsertedRow()
         {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Elrevia.Data.Web.Tests
 {
-    // Rules the navigate, edit, insert/delete, grid and master/detail jobs rest on, driven
+    // Rules that navigation, editing, insert/delete, the grid and master/detail rest on, driven
     // in-process through the data source's interfaces as the controls call them.
     public class RuleTests
     {
@@ -187,9 +187,9 @@ namespace Elrevia.Data.Web.Tests
             return control;
         }
 
-        // Fails today: a master row's delete key (RegularizeParentRows) also holds the detail table's
-        // current row, so once Orders' row differs (-1 under Carla, 0 under Bruno) IsRowDeleted no
-        // longer sees the deleted customer and Last / Next reach it again.
+        // A master row's delete key (RegularizeParentRows) also holds the detail table's current row;
+        // once Orders' row differs (-1 under Carla, 0 under Bruno) IsRowDeleted must still see the
+        // deleted customer, so that Last / Next do not reach it again.
         [Fact]
         public void DeletedLastCustomerIsNotReachedAgain()
         {
@@ -201,8 +201,8 @@ namespace Elrevia.Data.Web.Tests
             Assert.Equal("Bruno Baker", u.Value("Customers", "Name"));
         }
 
-        // Fails today: Prev clamps to row 0, then ResetCurrentRow searches backwards from a deleted
-        // row 0, wraps and lands on the last row.
+        // Prev clamps to row 0; ResetCurrentRow then searches from a deleted row 0 and must not wrap
+        // to the last row.
         [Fact]
         public void PrevOnTheFirstLiveRowStaysThere()
         {
@@ -259,7 +259,7 @@ namespace Elrevia.Data.Web.Tests
         }
     }
 
-    // Rules the aggregate, apply and error jobs rest on.
+    // Rules that aggregates, apply and errors rest on.
     public class AggregateAndErrorRuleTests
     {
         const string Amount = "DBWid_AmountBox=Orders:Amount";

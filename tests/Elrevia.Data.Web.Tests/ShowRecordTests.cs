@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Elrevia.Data.Web.Tests
 {
-    // Job 1, 6, 7, 8 (display): a first request shows the first customer through every control.
+    // A first request shows the first customer through every control.
     [Collection("host")]
     public class ShowRecordTests
     {

@@ -841,8 +841,8 @@ namespace Elrevia.Data.Web
             if (link == null)
                 return null;
 
-            IDBWebLookupColumnLink ILink = ((IDBWebLookupColumnLink)(link));
-            IDBDataSource dataSource = ((IDBWebLookupColumnLink)(link)).DBDataSource;
+            IDBWebLookupColumnLink ILink = link;
+            IDBDataSource dataSource = ILink.DBDataSource;
 
             if (link.IsDataBound)
             {
@@ -857,19 +857,17 @@ namespace Elrevia.Data.Web
 
                 if (!ClassUtils.IsEmpty(ILink.ColumnName))
                 {
-                    Object o = ((IDBWebDataLink)(link)).DBDataSource.GetColumnValue(page,
-                        ((IDBWebDataLink)(link)).TableName, ((IDBWebColumnLink)(link)).ColumnName);
+                    Object o = ILink.DBDataSource.GetColumnValue(page, ILink.TableName, ILink.ColumnName);
 
                     if (o != null)
                     {
-                        if (((IDBWebLookupColumnLink)(link)).DataTextField !=
-                            ((IDBWebLookupColumnLink)(link)).DataValueField)
+                        if (ILink.DataTextField != ILink.DataValueField)
                         {
                             o = ClassUtils.FindDisplayValue(page,
-                                ((IDBWebDataLink)(link)).DBDataSource,
-                                ((IDBWebLookupColumnLink)(link)).LookupTableName,
-                                ((IDBWebLookupColumnLink)(link)).DataTextField,
-                                ((IDBWebLookupColumnLink)(link)).DataValueField,
+                                ILink.DBDataSource,
+                                ILink.LookupTableName,
+                                ILink.DataTextField,
+                                ILink.DataValueField,
                                 o);
                         }
 

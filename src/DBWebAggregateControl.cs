@@ -198,7 +198,7 @@ namespace Elrevia.Data.Web
 					// Same minimum design width as the label, so an empty control can be seen.
 					if (ClassUtils.IsDesignTime(Page))
 					{
-						if (Width.Value < new Unit(minLabelWidth).Value)
+						if (Width.Value < minLabelWidth)
 							Width = new Unit(minLabelWidth);
 					}
 					Text = null;

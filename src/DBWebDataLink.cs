@@ -479,17 +479,17 @@ namespace Elrevia.Data.Web {
 
 		public void LoadCalendarColumn(NameValueCollection stateCollection)
 		{
-			if ((string)stateCollection["__EVENTTARGET"] == control.ID && stateCollection["__EVENTARGUMENT"] != null)
+			if (stateCollection["__EVENTTARGET"] == control.ID && stateCollection["__EVENTARGUMENT"] != null)
 			{
 				string n = stateCollection["__EVENTARGUMENT"];
 				// The event argument is a day count, optionally prefixed with "V", added to the
 				// resource BaseDate. A non-numeric value makes Int32.Parse throw.
-				if (Convert.ToString(n).StartsWith("V"))
+				if (n.StartsWith("V"))
 					n = n.Substring(1);
 
 				String baseDate = BdwResources.GetString("BaseDate");
 				DateTime nDate = DateTime.Parse(baseDate).AddDays(
-					Int32.Parse(n.ToString()));
+					Int32.Parse(n));
 				// The date is stored under the control ID as its key, and only when a post
 				// collection exists.
 				AddToSession(FTableName, control.ID, nDate.ToString());
@@ -589,7 +589,7 @@ namespace Elrevia.Data.Web {
 		{
 			// An element that is not a WebControl reads back as null.
 			get{return base[index] as WebControl;}
-			set {base[index] = (object)value;}
+			set {base[index] = value;}
 		}
 	}
 

@@ -195,7 +195,7 @@ namespace Elrevia.Data.Web
 			}
 
 			if (((webControl is IDBWebColumnLink) && (removeType != eRemoveBindingType.erbtLookupColumnsOnly)))
-				DU.SetPropertyValue(webControl as IDBWebColumnLink, "ColumnName", null);
+				DU.SetPropertyValue(webControl, "ColumnName", null);
 
 			if ((removeType != eRemoveBindingType.erbtColumnsOnly) && (webControl is IDBWebLookupColumnLink))
 			{
@@ -725,7 +725,7 @@ namespace Elrevia.Data.Web
 							(ce.NewValue == null))
 						{
 							DBWebGrid webGrid = webControl as DBWebGrid;
-							(webGrid as DataGrid).DataSource = ce.NewValue;
+							webGrid.DataSource = ce.NewValue;
 							DU.SetPropertyValue(webGrid, "DataSource", ce.NewValue);
 						}
 					}

@@ -160,7 +160,7 @@ namespace Elrevia.Data.Web
 					if (ClassUtils.IsDesignTime(Page))
 					{
 						// Set reasonable minimum size
-						if (Width.Value < new Unit(minLabelWidth).Value)
+						if (Width.Value < minLabelWidth)
 							Width = new Unit(minLabelWidth);
 					}
 					Text = null;

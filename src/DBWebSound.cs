@@ -318,10 +318,7 @@ namespace Elrevia.Data.Web {
             if ((error == false)) {
                 System.IO.FileStream FilePublish = System.IO.File.Create(this.physicalSoundFile);
                 try {
-                    int length;
-                    byte[] blob = byteBlobData;
-                    length = blob.Length;
-                    FilePublish.Write(byteBlobData, 0, (System.Int32) length);
+                    FilePublish.Write(byteBlobData, 0, byteBlobData.Length);
                 }
                 finally {
                     FilePublish.Close();

@@ -89,7 +89,7 @@ namespace Elrevia.Data.Web
 
 		[Editor(typeof(ColumnNamePropEditor), typeof(UITypeEditor))]
 		[LocalizableCategory("DBWebControl"),
-		DefaultValue((string)null),
+		DefaultValue(null),
 		LocalizableDescription("ColumnName")]
 		public string ColumnName
 		{

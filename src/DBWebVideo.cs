@@ -495,7 +495,7 @@ namespace Elrevia.Data.Web
 				if(!ClassUtils.IsEmpty(FAlternateText))
 					sAltText = " ALT=\"" + HttpUtility.HtmlEncode(FAlternateText) + "\"";
 				// The default of -1 is written as loop="-1".
-				string sLoops = " loop=\"" + Convert.ToInt32(FLoops) + "\"";
+				string sLoops = " loop=\"" + FLoops + "\"";
 				string sClipStart;
 				if(FStartMode == ClipStartMode.ePageOpen)
 					sClipStart = " start=\"FILEOPEN\"";

@@ -400,7 +400,7 @@ namespace Elrevia.Data.Web
 
 			for(int i = 0; i < FNavObjects.Count; i++)
 			{
-				navObject = (DBWebNavObject)FNavObjects[i];
+				navObject = FNavObjects[i];
 				// Entries created by SetTableName or SetDBDataSource alone keep the action None
 				// and are skipped here. So are entries with an empty table name, and those without
 				// a data source to register with.
@@ -515,7 +515,7 @@ namespace Elrevia.Data.Web
 			int position = FNavObjects.Indexof(control);
 			if (position >= 0) 
 			{
-				navObject = (DBWebNavObject)FNavObjects[position];
+				navObject = FNavObjects[position];
 				navObject.TableName = value;
 			}
 			else
@@ -550,7 +550,7 @@ namespace Elrevia.Data.Web
 			int position = FNavObjects.Indexof(control);
 			if (position >= 0) 
 			{
-				navObject = (DBWebNavObject)FNavObjects[position];
+				navObject = FNavObjects[position];
 				navObject.DBDataSource = value;
 			}
 			else

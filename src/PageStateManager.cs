@@ -528,7 +528,7 @@ namespace Elrevia.Data.Web
 				int[] iRows = new int[FDeletedRows[j].Length + 1 ];
 				for (int i = 0; i < FDeletedRows[j].Length; ++i)
 				{
-					iRows[i] = (int) FDeletedRows[j][i];
+					iRows[i] = FDeletedRows[j][i];
 				}
 				iRows[FDeletedRows[j].Length] = value;
 				FDeletedRows[j] = iRows;
@@ -552,7 +552,7 @@ namespace Elrevia.Data.Web
 				int[] iRows = new int[FInsertedRows[j].Length + 1 ];
 				for (int i = 0; i < FInsertedRows[j].Length; ++i)
 				{
-					iRows[i] = (int) FInsertedRows[j][i];
+					iRows[i] = FInsertedRows[j][i];
 				}
 				iRows[FInsertedRows[j].Length] = value;
 				FInsertedRows[j] = iRows;
@@ -594,8 +594,7 @@ namespace Elrevia.Data.Web
 			{
 				if (i != iRemove)
 				{
-					iRows[i - iShift] = (int)
-						FInsertedRows[index][i];
+					iRows[i - iShift] = FInsertedRows[index][i];
 				}
 				else 
 				{
@@ -1031,7 +1030,7 @@ namespace Elrevia.Data.Web
 				iRow = this.GetRowCount( TableName ) - 1;
 
 			bool bSecondPass = false;
-			while ((iRow >= 0) && this.IsRowDeleted(TableName, (int)iRow))
+			while ((iRow >= 0) && this.IsRowDeleted(TableName, iRow))
 			{
 				iRow = iRow + iDirection;
 				// The first time the search runs off either end it wraps and sets bSecondPass.
@@ -1164,11 +1163,11 @@ namespace Elrevia.Data.Web
 
 			if (iRow > 0)
 			{
-				ResetCurrentRow((int)iRow - 1, TableName, -1);
+				ResetCurrentRow(iRow - 1, TableName, -1);
 			}
 			else 
 			{
-				ResetCurrentRow((int)iRow + 1, TableName, +1);
+				ResetCurrentRow(iRow + 1, TableName, +1);
 			}
 		}
 
@@ -1235,11 +1234,11 @@ namespace Elrevia.Data.Web
 			}
 			else if (iRow > 0 && !this.IsRowDeleted( TableName, iRow - 1))
 			{
-				this.ResetCurrentRow((int)iRow, TableName, -1);
+				this.ResetCurrentRow(iRow, TableName, -1);
 			}
 			else 
 			{
-				this.ResetCurrentRow((int)iRow, TableName, +1);
+				this.ResetCurrentRow(iRow, TableName, +1);
 			}
 			this.setLastRow( TableName, -1 );
 
@@ -2607,7 +2606,7 @@ namespace Elrevia.Data.Web
 				string key = postCollection.GetKey(i);
 				if (key == "DBWid_" + postKey)
 				{
-					sColumnName = postCollection.Get(i).ToString();
+					sColumnName = postCollection.Get(i);
 					if (sColumnName.StartsWith(TableName + ":")) // ":" is delimiter
 					{
 						return sColumnName.Substring(sColumnName.IndexOf(":") + 1);

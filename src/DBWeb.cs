@@ -523,8 +523,7 @@ namespace Elrevia.Data.Web
                             {
                                 string s = BdwResources.GetString("LocalIconRequired")+" "+imagesPath+": "+BdwResources.GetString("CopyIconFile");
                                 string q = BdwResources.GetString("MissingImages");
-                                MessageBoxButtons b = MessageBoxButtons.YesNo;
-                                if( MessageBox.Show(s, q, b) == DialogResult.Yes )
+                                if( MessageBox.Show(s, q, MessageBoxButtons.YesNo) == DialogResult.Yes )
                                 {
                                     // Copy raises an exception if the target has appeared
                                     // meanwhile, and nothing catches it here.

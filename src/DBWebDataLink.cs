@@ -350,9 +350,8 @@ namespace Elrevia.Data.Web {
 			NameValueCollection nvc = new NameValueCollection();
 
 			string c = postDataKey;
-			string s = postDataKey;
 			// split outputs ID:Table, we only want ID.  The table name could get added by the datasource later...
-			string[] p = s.Split(new char []{':'});
+			string[] p = postDataKey.Split(new char []{':'});
 			if (p.Length == 2)
 				c = p[1];
 

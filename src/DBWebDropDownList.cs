@@ -177,7 +177,7 @@ namespace Elrevia.Data.Web{
 
     public override void DataBind() {
       try {
-        int thisIndex; string displayString;
+        string displayString;
 
         DataSource = null;
         // Widening happens before the first bind and only when the width is under 80, so a wider
@@ -202,8 +202,7 @@ namespace Elrevia.Data.Web{
             SelectedIndex = 0;
           }
           else {
-            thisIndex = ClassUtils.CurrentLookupIndex(this, displayString);
-            SelectedIndex = thisIndex;
+            SelectedIndex = ClassUtils.CurrentLookupIndex(this, displayString);
           }
         }
       }

@@ -155,16 +155,14 @@ namespace Elrevia.Data.Web {
 			// bound Columns will override data source properties.
 			if (this.AutoGenerateColumns && boundColumnNum > 0)
 			{
-				string x = this.ID + "_InvalidBoundColumns";
-				this.Page.Session[x] = true;
+				this.Page.Session[this.ID + "_InvalidBoundColumns"] = true;
 			}
 
 			// if any PushButtonColumns,
 			// tell data source to turn off posting if postButtonCount > 0
 			if (postButtonCount > 0)
 			{
-				string x = this.ID + "_GridPushButtonCount";
-				this.Page.Session[x] = postButtonCount;
+				this.Page.Session[this.ID + "_GridPushButtonCount"] = postButtonCount;
 			}
 			//<workaround description="The re-databind stops events firing from the PushButtonColumn">
 			this.DataBind();

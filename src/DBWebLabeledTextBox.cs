@@ -480,7 +480,6 @@ public class DBWebLabeledTextBox : WebControl, IDBWebColumnLink, IPostBackDataHa
             ClassUtils.AddStyleToWebControl(FPanel, Style);
                 
             FPanel.RenderBeginTag(writer2);
-            string start = writer.ToString();
                 if (ClassUtils.IsEmpty(FLabel.Text)) 
                 {
                     // With no caption the text box fills the whole control.
@@ -501,11 +500,7 @@ public class DBWebLabeledTextBox : WebControl, IDBWebColumnLink, IPostBackDataHa
                     if (!ClassUtils.IsEmpty(FLabel.Text)) 
                         FLabel.RenderControl(writer2);
                 }    
-                if (start != null)
-                    start = writer.ToString();
                 FPanel.RenderEndTag(writer2);
-                if (start != null)
-                    start = writer.ToString();
                 // Holds the panel start tag, the label and text box in position order, and the end
                 // tag.
                 return writer.ToString();

@@ -184,7 +184,7 @@ namespace Elrevia.Data.Web{
 
     public override void DataBind() {
       try {
-        int thisIndex; string displayString;
+        string displayString;
         // Clearing DataSource and binding first resets the list before the lookup source is
         // attached.
         DataSource = null; base.DataBind();
@@ -199,8 +199,7 @@ namespace Elrevia.Data.Web{
             SelectedIndex = 0;
           }
           else {
-            thisIndex = ClassUtils.CurrentLookupIndex(this, displayString);
-            SelectedIndex = thisIndex;
+            SelectedIndex = ClassUtils.CurrentLookupIndex(this, displayString);
           }
         }
       }

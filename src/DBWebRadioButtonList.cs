@@ -225,7 +225,7 @@ namespace Elrevia.Data.Web{
 
     public override void DataBind() {
       try {
-        int thisIndex; string displayString;
+        string displayString;
         // Clearing DataSource and binding resets the list before the lookup source is attached.
         DataSource = null; base.DataBind();
         Items.Clear();
@@ -239,8 +239,7 @@ namespace Elrevia.Data.Web{
             SelectedIndex = 0;
           }
           else {
-            thisIndex = ClassUtils.CurrentLookupIndex(this, displayString);
-            SelectedIndex = thisIndex;
+            SelectedIndex = ClassUtils.CurrentLookupIndex(this, displayString);
           }
         }
       }

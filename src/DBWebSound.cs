@@ -331,10 +331,8 @@ namespace Elrevia.Data.Web {
         protected byte[] GetSound(DataRow row) {
             if (((row != null) 
                         && (row.IsNull(IColumnLink.ColumnName) == false))) {
-                byte[] bytes = new byte[0];
                 try {
-                    bytes = ((byte[])(row[IColumnLink.ColumnName]));
-                    return bytes;
+                    return ((byte[])(row[IColumnLink.ColumnName]));
                 }
                 catch {
                     return null;

@@ -349,12 +349,10 @@ namespace Elrevia.Data.Web
 				return null;
 			if (row.IsNull(IColumnLink.ColumnName))
 				return null;
-			byte[] blobData = new byte[0];
 			byte[] imgRet;
 			try
 			{
-				blobData = (byte[])row[IColumnLink.ColumnName];
-				imgRet = blobData;
+				imgRet = (byte[])row[IColumnLink.ColumnName];
 			}
 			catch 
 			{ 
@@ -580,11 +578,9 @@ namespace Elrevia.Data.Web
 				if (entry != null) 
 				{
 					// found it now return the path
-					object o=null;
 					try
 					{
-						o=entry.Properties[sPath].Value;
-						string strPath = Convert.ToString(o);
+						string strPath = Convert.ToString(entry.Properties[sPath].Value);
 						entry.Close();
 						return strPath;
 					}
@@ -614,15 +610,13 @@ namespace Elrevia.Data.Web
 				if(iisWebVirtual == null)
 					return false;
 			
-				System.DirectoryServices.DirectoryEntry newRoot = null;
 				// The path is committed before AppCreate, which makes the new directory an
 				// application in its own process.
-				newRoot = iisWebVirtual.Children.Add(VDir,IIsWebVirtualDir);
+				System.DirectoryServices.DirectoryEntry newRoot = iisWebVirtual.Children.Add(VDir,IIsWebVirtualDir);
 				newRoot.Properties["Path"][0] = path;
 				newRoot.CommitChanges();
 				iisWebVirtual.CommitChanges();
-				object[] temp = new object[]{true};
-				newRoot.Invoke("AppCreate",temp);			
+				newRoot.Invoke("AppCreate",true);
 				newRoot.CommitChanges();
 				iisWebVirtual.CommitChanges();
 				newRoot.Close();

@@ -40,15 +40,14 @@ namespace Elrevia.Data.Web
 			}
 			else if (o is DataTable)
 			{
-				int returnvalue = (o as DataTable).Rows.Count;
-				return returnvalue;
+				return (o as DataTable).Rows.Count;
 			}
 			else if (o is DataSet)
 			{
 				DataSet set = (o as DataSet);
 				int returnvalue = -1;
 				if (set.Tables.Count > 0)
-					returnvalue = (o as DataSet).Tables[0].Rows.Count;
+					returnvalue = set.Tables[0].Rows.Count;
 				
 				return returnvalue;
 			}

@@ -416,15 +416,14 @@ namespace Elrevia.Data.Web
 
 		public int GetDeleteCount(string TableName, int iToRow)
 		{
-			int j = 0;
 			if (ClassUtils.IsDesignTime(page))
 			{
-				return j;
+				return 0;
 			}
 			int i = dataSource.IndexOfTable(TableName);
 			if (FDeletedRows[i] == null)
 			{
-				return j;
+				return 0;
 			}
 			if (!dataSourceAccess.IsDetailTable(TableName))
 			{
@@ -878,10 +877,8 @@ namespace Elrevia.Data.Web
 		/// <summary>get first parent via datasource</summary>
 		public int getFirstParentRow(string TableName)
 		{
-			int val = -1;
 			string sParentTable = dataSourceAccess.FirstParent(TableName);
-			val = getCurrentRow(sParentTable);
-			return val; // error
+			return getCurrentRow(sParentTable);
 		}
 
 		public int getLastRow(string TableName)
@@ -2980,13 +2977,11 @@ namespace Elrevia.Data.Web
 					{
 						if (errorRow.HasErrors)
 						{
-							int curRow = 1;
 							DataColumn [] errorCols = errorRow.GetColumnsInError();
 							foreach(DataColumn col in errorCols)
 							{
 								string sErr = BdwResources.GetString("ErrorInColumn");
 								FErrors.Add(sErr + " " + col.ColumnName + ", " + dt.TableName);
-								++curRow;
 							}
 						}
 					}

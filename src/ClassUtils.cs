@@ -755,14 +755,14 @@ namespace Elrevia.Data.Web
         {
             System.Collections.ArrayList parentRows = new System.Collections.ArrayList();
 
-            int iParentRows = sTemp.IndexOf(",");
-            while (iParentRows > 0)
+            int iComma = sTemp.IndexOf(",");
+            while (iComma > 0)
             {
-                String szTemp = sTemp.Substring(0, iParentRows);
+                String szTemp = sTemp.Substring(0, iComma);
                 parentRows.Add(Convert.ToInt32(szTemp));
 
-                sTemp = sTemp.Substring(iParentRows + 1);
-                iParentRows = sTemp.IndexOf(",");
+                sTemp = sTemp.Substring(iComma + 1);
+                iComma = sTemp.IndexOf(",");
 
                 if (sTemp.StartsWith("_epr_"))
                     break;

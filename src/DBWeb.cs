@@ -512,8 +512,8 @@ namespace Elrevia.Data.Web
                     DBWebNavigator nav = context.Instance as DBWebNavigator;
                     if (!ClassUtils.IsEmpty(nav.ImagesVirtualPath))
                     {
-                        VirtualDirectory imp = new VirtualDirectory("");
-                        string imagesPath = imp.FindPathForVirtualDir(nav.ImagesVirtualPath);
+                        VirtualDirectory Vdir = new VirtualDirectory("");
+                        string imagesPath = Vdir.FindPathForVirtualDir(nav.ImagesVirtualPath);
                         if (!ClassUtils.IsEmpty(imagesPath))
                         {
                             fileName = imagesPath + fileName;

@@ -78,7 +78,7 @@ namespace Elrevia.Data.Web
 		bool CheckColumnName(Page page, object table, string columnName);
 		bool InitColumnList(ColumnListBox listBox, object dbObject, ArrayList excludeList, ArrayList limitTypes,
 			string oldValue, out int oldColumnIndex, bool isAggregateControl, AggType aggregateType);
-		void InitDataMemberList(ITypeDescriptorContext context, System.Windows.Forms.ListBox listBox, string oldValue, ref int oldColumnIndex);
+		void InitDataMemberList(ITypeDescriptorContext context, System.Windows.Forms.ListBox listBox, string oldValue, ref int oldIndex);
 		eRemoveBindingType UpdateControlForRemoved(IDBWebDataLink webControl, ComponentEventArgs e);
 		bool UpdateParentControl(IDBWebDataLink webControl, ComponentChangedEventArgs ce);
 	}

@@ -1079,8 +1079,8 @@ namespace Elrevia.Data.Web
 			//    if found, add to list of removals
 			ArrayList removalKeys = new ArrayList();
 			string sPeerTable;
-			int sPeerRow;
-			int sPeerOrdinal;
+			int iPeerRow;
+			int iPeerOrdinal;
 			string sPeerValue;
 			int i;
 			int sessionCount = page.Session.Count;
@@ -1093,30 +1093,30 @@ namespace Elrevia.Data.Web
 				if (sKey.StartsWith("DbxDelta"))
 				{
 					string sValue = page.Session[i].ToString();
-					ArrayList currentRows = ClassUtils.GetRowColFromKey(sKey, out sPeerTable, out sPeerRow, out sPeerOrdinal, out sPeerValue);
+					ArrayList currentRows = ClassUtils.GetRowColFromKey(sKey, out sPeerTable, out iPeerRow, out iPeerOrdinal, out sPeerValue);
 					// A delta for a row after the removed one is re-keyed one row lower. For
 					// example, with iRow 3, the keys of row 5 become keys of row 4.
-					if (sPeerTable == TableName && sPeerRow > iRow)
+					if (sPeerTable == TableName && iPeerRow > iRow)
 					{
 						removalKeys.Add(sKey);
 
 						string newKey = ClassUtils.GenKeyName("DbxDelta", TableName,
-							sPeerRow - 1, sPeerOrdinal, sPeerValue, currentRows);
+							iPeerRow - 1, iPeerOrdinal, sPeerValue, currentRows);
 						adds.Add( newKey , sValue);
 
 						// adjust deletes/inserts collection indexes
 						if (sKey.IndexOf("dbxDelete") > 0 )
 						{
-							this.RemoveDeletedRow(TableName, sPeerRow);
-							this.AddDeletedRow(TableName, sPeerRow - 1);
+							this.RemoveDeletedRow(TableName, iPeerRow);
+							this.AddDeletedRow(TableName, iPeerRow - 1);
 						}
 						else if (sKey.IndexOf("dbxInsert") > 0 )
 						{
-							this.RemoveInsertedRow(TableName, sPeerRow);
-							this.AddInsertedRow(TableName, sPeerRow - 1);
+							this.RemoveInsertedRow(TableName, iPeerRow);
+							this.AddInsertedRow(TableName, iPeerRow - 1);
 						}
 					}
-					else if (sPeerTable != TableName || sPeerRow != iRow)
+					else if (sPeerTable != TableName || iPeerRow != iRow)
 					{
 						// nothing to do - we do not change this key so add it
 						removalKeys.Add(sKey);
@@ -1409,10 +1409,10 @@ namespace Elrevia.Data.Web
 				{
 					int iCol, iRow;
 					string sKey = page.Session.Keys[i];
-					string currentColumn = null; // prime the pump in case it is blank
+					string sKeyTable = null; // prime the pump in case it is blank
 					string sColValue;
-                    ClassUtils.GetRowColFromKey(sKey, out currentColumn, out iRow, out iCol, out sColValue);
-					if (currentColumn == TableName)
+                    ClassUtils.GetRowColFromKey(sKey, out sKeyTable, out iRow, out iCol, out sColValue);
+					if (sKeyTable == TableName)
 					{
 						if (sKey.IndexOf("dbxDelete") > 0)
 						{
@@ -2340,19 +2340,19 @@ namespace Elrevia.Data.Web
 
 		protected void SetChangedValues(NameValueCollection postCollection, string TableName)
 		{
-			bool bGetPhysicalRow = false;
+			bool bRowChanged = false;
 			bool bNewRow = false;
 			int iRowToSet = -1;
-			int FParentRow = -1;
-			int FLastRow = -1;
+			int iParentRow = -1;
+			int iLastRow = -1;
 
 			int iRowCount = Convert.ToInt32(page.Session[TableName + "RowCount"]);
 			this.FCurrentRowHolder = Convert.ToInt32(page.Session[TableName + "RowIndex"]);
 			int iCurrentRow = this.FCurrentRowHolder; 
 
-			FParentRow = Convert.ToInt32(page.Session[TableName + "FirstParentRow"]);
+			iParentRow = Convert.ToInt32(page.Session[TableName + "FirstParentRow"]);
 
-			FLastRow = Convert.ToInt32(page.Session[TableName + "LastRow"]);
+			iLastRow = Convert.ToInt32(page.Session[TableName + "LastRow"]);
 			page.Session.Remove(TableName + "_LastButtonSelected");
 
 			// An insert started on the previous request is closed now, because this postback
@@ -2362,13 +2362,13 @@ namespace Elrevia.Data.Web
 				this.SetInsertState(TableName, InsertState.InsertEnd);
 			}
 			// -1 in session means no last row is stored, and the current row is used instead.
-			if (FLastRow == -1)
+			if (iLastRow == -1)
 			{
 				setLastRow( TableName, this.FCurrentRowHolder );
 			}
 			else
 			{
-				setLastRow( TableName, FLastRow );
+				setLastRow( TableName, iLastRow );
 			}
 
 			// note: update of values based upon changes posted and 
@@ -2389,11 +2389,11 @@ namespace Elrevia.Data.Web
 
 			if (clientAction == ClientAction.ecaNone || clientAction == ClientAction.ecaApply)
 			{
-				this.UpdateApplicationState(TableName, FParentRow);
+				this.UpdateApplicationState(TableName, iParentRow);
 			}
 			else 
 			{
-				bGetPhysicalRow = this.HandleClientAction( clientAction, iRowCount, TableName, FParentRow, iRowToSet);
+				bRowChanged = this.HandleClientAction( clientAction, iRowCount, TableName, iParentRow, iRowToSet);
 			}
 
 			// A finished insert without all foreign keys is rolled back and reopened. An error is
@@ -2416,7 +2416,7 @@ namespace Elrevia.Data.Web
 			{
 				page.Session[TableName + "_LastButtonSelected"] = "ApplyToServer";
 				dataSourceAccess.DoOnApplyChanges(page);
-				if (!bGetPhysicalRow)
+				if (!bRowChanged)
 				{
 					SetTablesUpdated(TableName, false);
 				}
@@ -2428,7 +2428,7 @@ namespace Elrevia.Data.Web
 				this.ClearUpdated();
 			}
 
-			if (bGetPhysicalRow || clientAction == ClientAction.ecaInsert)
+			if (bRowChanged || clientAction == ClientAction.ecaInsert)
 			{
 				if (clientAction == ClientAction.ecaInsert)
 				{
@@ -2740,7 +2740,7 @@ namespace Elrevia.Data.Web
 		}
 
 		/// <summary>
-		/// The control index is the number after the last ":_ctl". Indexes below the stored
+		/// The control index is the number after the last FAspGridId. Indexes below the stored
 		/// push-button count belong to buttons, not data cells.
 		/// </summary>
 		protected int GetPushButtonCount(string sKey, out int iCurrentIndex)

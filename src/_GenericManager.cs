@@ -263,7 +263,7 @@ namespace Elrevia.Data.Web
         private IWindowsFormsEditorService editorService;
         private IDBDataSource FDataSource;
         private string FOldValue;
-        private int oldColumnIndex;
+        private int oldIndex;
 
         #endregion Non-public variables
 
@@ -295,14 +295,14 @@ namespace Elrevia.Data.Web
         #region Non-public methods
 
         /// <summary>
-        /// The data source must implement IDBDataSourceDesign or this throws. oldColumnIndex is
+        /// The data source must implement IDBDataSourceDesign or this throws. oldIndex is
         /// passed by ref and is only changed if the data source sets it, so it stays 0 otherwise.
         /// </summary>
         private void InitList(ITypeDescriptorContext context, string oldValue)
         {
             (FDataSource as IDBDataSourceDesign).InitDataMemberList(context, this,
                                     oldValue,
-                                    ref oldColumnIndex);
+                                    ref oldIndex);
         }
 
         private void OnListClick(object sender, System.EventArgs e)
@@ -335,7 +335,7 @@ namespace Elrevia.Data.Web
         {
             get
             {
-                return oldColumnIndex;
+                return oldIndex;
             }
         }
         #endregion Public methods
@@ -358,7 +358,7 @@ namespace Elrevia.Data.Web
         private IWindowsFormsEditorService editorService;
         ArrayList Components;
         private object FOldValue;
-        private int oldColumnIndex;
+        private int oldIndex;
 
         #endregion Non-public variables
 
@@ -390,7 +390,7 @@ namespace Elrevia.Data.Web
 
         /// <summary>
         /// Index 0 is always a "None" entry backed by null in Components, so choosing it clears the
-        /// property. With bAllowNone only that entry is listed and oldColumnIndex stays 0.
+        /// property. With bAllowNone only that entry is listed and oldIndex stays 0.
         /// </summary>
         private void InitList(object oldValue,  System.ComponentModel.ComponentCollection components,
             bool bAllowNone)
@@ -413,7 +413,7 @@ namespace Elrevia.Data.Web
                 return;
             }
 
-            oldColumnIndex = -1;
+            oldIndex = -1;
             if (components != null)
             {
                 for (int i = 0; i < components.Count; i++)
@@ -437,13 +437,13 @@ namespace Elrevia.Data.Web
                         if ((oldValue != null) && (components[i] == oldValue))
                         {
                             SelectedIndex = Components.Count - 1;
-                            oldColumnIndex = SelectedIndex;
+                            oldIndex = SelectedIndex;
                             found = true;
                         }
                     }
                 }
 
-                // Without a match "None" is selected, while oldColumnIndex stays -1, so closing
+                // Without a match "None" is selected, while oldIndex stays -1, so closing
                 // the list unchanged still counts as a change to null.
                 if (!found)
                 {
@@ -484,7 +484,7 @@ namespace Elrevia.Data.Web
         {
             get
             {
-                return oldColumnIndex;
+                return oldIndex;
             }
         }
 
@@ -512,7 +512,7 @@ namespace Elrevia.Data.Web
         private IWindowsFormsEditorService editorService;
         private DataTable FDataSource;
         private string FOldValue;
-        private int oldColumnIndex;
+        private int oldIndex;
         #endregion Non-public variables
 
         #region Internal methods
@@ -542,7 +542,7 @@ namespace Elrevia.Data.Web
 
         /// <summary>
         /// oldValue is matched as the decimal string of a row index, so "2" selects row 2. A null
-        /// table or one with no rows gives an empty list with no selection and oldColumnIndex -1.
+        /// table or one with no rows gives an empty list with no selection and oldIndex -1.
         /// </summary>
         private void InitList(string oldValue)
         {
@@ -550,7 +550,7 @@ namespace Elrevia.Data.Web
 
             // Clear the list just in case it wasn't cleared already.
             Items.Clear();
-            oldColumnIndex = -1;
+            oldIndex = -1;
 
             if (FDataSource != null)
             {
@@ -561,7 +561,7 @@ namespace Elrevia.Data.Web
                     if (Convert.ToString(i) == oldValue)
                     {
                         SelectedIndex = i;
-                        oldColumnIndex = i;
+                        oldIndex = i;
                         found = true;
                     }
                 }
@@ -607,7 +607,7 @@ namespace Elrevia.Data.Web
         {
             get
             {
-                return oldColumnIndex;
+                return oldIndex;
             }
         }
         #endregion Public methods

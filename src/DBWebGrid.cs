@@ -49,10 +49,10 @@ namespace Elrevia.Data.Web {
 			FDataGrid = new DataGrid();
 			FDataGrid.Width = Unit.Pixel(300);
 			dt = new DataTable();
-			string colName = BdwResources.GetString("defaultColumnName1");
-			string colName1 = BdwResources.GetString("defaultColumnName2");
-			dt.Columns.Add(colName, Type.GetType("System.String"));
+			string colName1 = BdwResources.GetString("defaultColumnName1");
+			string colName2 = BdwResources.GetString("defaultColumnName2");
 			dt.Columns.Add(colName1, Type.GetType("System.String"));
+			dt.Columns.Add(colName2, Type.GetType("System.String"));
 			FDataGrid.DataSource = dt;
 			FDataLink = new DBWebDataLink(this);
 			IDataLink = FDataLink;
@@ -320,17 +320,17 @@ namespace Elrevia.Data.Web {
 			{
 				if (e.CommandName == "Select")
 				{
-					int rowInc = e.Item.ItemIndex;
+					int rowIndex = e.Item.ItemIndex;
 					if (this.AllowPaging && this.CurrentPageIndex > 0)
 					{
 						// Grid item indexes are relative to the page, while the data source
 						// expects a row in the whole table. For example, with PageSize 10 on page
 						// 2, item 3 becomes row 23.
-						rowInc = rowInc + (this.PageSize * this.CurrentPageIndex);
+						rowIndex = rowIndex + (this.PageSize * this.CurrentPageIndex);
 					}
 					// This only takes effect when a post collection for this data source is
 					// already in session; AddToSession does nothing otherwise.
-					FDataLink.AddToSession(this.TableName, this.TableName + ":_SetCurrentRow", Convert.ToString(rowInc));
+					FDataLink.AddToSession(this.TableName, this.TableName + ":_SetCurrentRow", Convert.ToString(rowIndex));
 				}
 			}
 			base.OnItemCommand(e);
@@ -340,12 +340,12 @@ namespace Elrevia.Data.Web {
 		{
 			if (FHandleColumnEvents)
 			{
-				int rowInc = e.Item.ItemIndex;
+				int rowIndex = e.Item.ItemIndex;
 				if (this.AllowPaging && this.CurrentPageIndex > 0) 
 				{
-					rowInc = rowInc + (this.PageSize * this.CurrentPageIndex);
+					rowIndex = rowIndex + (this.PageSize * this.CurrentPageIndex);
 				}
-				FDataLink.AddToSession(this.TableName, this.TableName + ":_SetCurrentRow", Convert.ToString(rowInc));
+				FDataLink.AddToSession(this.TableName, this.TableName + ":_SetCurrentRow", Convert.ToString(rowIndex));
 			}
 			base.OnEditCommand(e);
 		}
@@ -456,22 +456,22 @@ namespace Elrevia.Data.Web {
 		// calculate the page containing the current row and also
 		// the edit item index within the current page
 		// if not paging, simply return the current row in the dataset
-		private int CalcEditItemIndex(int FCurrentTableRow, int FRowCount)
+		private int CalcEditItemIndex(int currentTableRow, int rowCount)
 		{
 			// Without paging, the whole table is one page, so the table row is the item index.
 			if (!this.AllowPaging)
-				return FCurrentTableRow;
+				return currentTableRow;
 
 			// The page is rebuilt from zero by repeated subtraction. For example, with row 23 and
 			// PageSize 10, this ends on page 2 with item 3. If PageSize is 0 or less and the row
-			// is 0 or more, the loop never ends. FRowCount is not used.
+			// is 0 or more, the loop never ends. rowCount is not used.
 			this.CurrentPageIndex = 0;
-			while (FCurrentTableRow >= PageSize)
+			while (currentTableRow >= PageSize)
 			{
-				FCurrentTableRow = FCurrentTableRow - PageSize;
+				currentTableRow = currentTableRow - PageSize;
 				this.CurrentPageIndex++;
 			}
-			return FCurrentTableRow;
+			return currentTableRow;
 		}
 
 		/// <summary>

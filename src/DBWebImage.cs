@@ -342,8 +342,8 @@ namespace Elrevia.Data.Web {
         /// DBWebDataSource.
         /// </summary>
         protected override void Render(System.Web.UI.HtmlTextWriter output) {
-            bool contOutputting = ClassUtils.OutputErrors(this.Page, output, IColumnLink);
-            if (((contOutputting != true) 
+            bool errorExists = ClassUtils.OutputErrors(this.Page, output, IColumnLink);
+            if (((errorExists != true) 
                         || (((IColumnLink.DBDataSource as DBWebDataSource).ErrorOption == ErrorHtmlOption.logOnErrorPage) == false))) {
                 base.Render(output);
             }

@@ -347,8 +347,8 @@ namespace Elrevia.Data.Web {
         /// again.
         /// </summary>
         protected override void Render(System.Web.UI.HtmlTextWriter output) {
-            bool contOutputting = ClassUtils.OutputErrors(this.Page, output, IColumnLink);
-            if (((contOutputting != true) 
+            bool errorExists = ClassUtils.OutputErrors(this.Page, output, IColumnLink);
+            if (((errorExists != true) 
                         || (((IColumnLink.DBDataSource as DBWebDataSource).ErrorOption == ErrorHtmlOption.logOnErrorPage) == false))) {
                 output.Write(Text);
             }
@@ -467,19 +467,19 @@ namespace Elrevia.Data.Web {
         /// </summary>
         protected string Text {
             get {
-                string StartAuto;
-                string EndAuto;
+                string sAutoStart;
+                string sLoop;
                 if ((this.FLoop == true)) {
-                    EndAuto = " loop=\"true\"";
+                    sLoop = " loop=\"true\"";
                 }
                 else {
-                    EndAuto = " loop=\"false\"";
+                    sLoop = " loop=\"false\"";
                 }
                 if ((this.FAutoStart == true)) {
-                    StartAuto = " autostart=\"true\"";
+                    sAutoStart = " autostart=\"true\"";
                 }
                 else {
-                    StartAuto = " autostart=\"false\"";
+                    sAutoStart = " autostart=\"false\"";
                 }
                 StringWriter output = new StringWriter();
                 HtmlTextWriter writer = new HtmlTextWriter(output);
@@ -487,7 +487,7 @@ namespace Elrevia.Data.Web {
                 this.DataBind();
                 ClassUtils.AddStyleToWebControl(this.FPanel, this.Style);
                 this.FPanel.RenderBeginTag(writer);
-                writer.Write(("<embed src=\"" + HttpUtility.HtmlAttributeEncode(this.SoundUrl) + "\"" + StartAuto + EndAuto + "></embed>"));
+                writer.Write(("<embed src=\"" + HttpUtility.HtmlAttributeEncode(this.SoundUrl) + "\"" + sAutoStart + sLoop + "></embed>"));
                 // Renders the panel end tag
                 this.FPanel.RenderEndTag(writer);
                 // Outputs HTML form of web control.

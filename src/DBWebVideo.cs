@@ -27,8 +27,8 @@ namespace Elrevia.Data.Web
 		private const string mpegExt = ".mpeg";
 		private const string aviExt = ".avi";
 
-		private string SoundUrl;
-		private string physicalMoveFile;
+		private string VideoUrl;
+		private string physicalVideoFile;
 		bool FUseCacheFile = false;
 
 		private DBWebColumnLink ColumnLink = null;
@@ -122,11 +122,11 @@ namespace Elrevia.Data.Web
 		protected void SetUrlAndFileName(int ImageIndex)
 		{
 			string FilePath;
-			string PhysicalCreateFile;
+			string BaseVideoName;
 			if(ClassUtils.IsDesignTime(Page))
 			{
 				FilePath = System.IO.Directory.GetCurrentDirectory() + @"\";
-				PhysicalCreateFile = TempFile + ID;
+				BaseVideoName = TempFile + ID;
 			}
 			else
 			{
@@ -148,23 +148,23 @@ namespace Elrevia.Data.Web
 				// The name joins the control ID, the session's cache file key, parent row and image
 				// index, so each session and row gets its own file. The prefix TempFile + ID is also
 				// the pattern DeleteTempFiles matches on.
-				PhysicalCreateFile = TempFile + ID + ClassUtils.GetCacheFileKey(Page) + sParentRow + Convert.ToString(ImageIndex);
+				BaseVideoName = TempFile + ID + ClassUtils.GetCacheFileKey(Page) + sParentRow + Convert.ToString(ImageIndex);
 				// Clear out any existing file name
 				object oldFileName = Page.Session[ID+"ElreviaImageFile"];
 				if(oldFileName != null)
 					DeleteFile(Convert.ToString(oldFileName));
 			}
 			int i = 1;
-			physicalMoveFile = PhysicalCreateFile + FExtension;
+			physicalVideoFile = BaseVideoName + FExtension;
 			
 			// Loops until no file sits at the chosen name. A failed delete moves to the next
 			// suffixed name, e.g. "..._3.mpg" then "..._31.mpg" then "..._32.mpg". A file that is
 			// deleted keeps the same name for the next check.
-			while(System.IO.File.Exists(FilePath + physicalMoveFile))
+			while(System.IO.File.Exists(FilePath + physicalVideoFile))
 			{
-				if(DeleteFile(FilePath + physicalMoveFile) == false)
+				if(DeleteFile(FilePath + physicalVideoFile) == false)
 				{
-					physicalMoveFile = PhysicalCreateFile + Convert.ToString(i) + FExtension;
+					physicalVideoFile = BaseVideoName + Convert.ToString(i) + FExtension;
 					i++;
 				}
 			}
@@ -174,18 +174,18 @@ namespace Elrevia.Data.Web
 				// A drive-letter path such as "C:\dir\" has its first three characters dropped
 				// before the file URL is built.
 				if(FilePath.IndexOf(":") == 1)
-					this.SoundUrl = "file:///" + FilePath.Substring(3) + physicalMoveFile;
+					this.VideoUrl = "file:///" + FilePath.Substring(3) + physicalVideoFile;
 				else
-					this.SoundUrl = "file:///" + FilePath + physicalMoveFile;
-				physicalMoveFile = FilePath + physicalMoveFile;
+					this.VideoUrl = "file:///" + FilePath + physicalVideoFile;
+				physicalVideoFile = FilePath + physicalVideoFile;
 			}
 			else
 			{
-				this.SoundUrl = Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + physicalMoveFile;
-				physicalMoveFile = FilePath + physicalMoveFile;
+				this.VideoUrl = Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.ApplicationPath.TrimEnd('/') + "/" + physicalVideoFile;
+				physicalVideoFile = FilePath + physicalVideoFile;
 				// The file path is kept in the session so the next call for this control can
 				// delete the previous file.
-				Page.Session[ID+"ElreviaImageFile"] = physicalMoveFile;
+				Page.Session[ID+"ElreviaImageFile"] = physicalVideoFile;
 			}
 			bTempFileNameSet = true;
 		}
@@ -312,26 +312,26 @@ namespace Elrevia.Data.Web
 		}
 		protected void CreateImageFile(byte[] byteBlobData)
 		{
-			bool bUseMemory = false;
+			bool error = false;
 			if (ClassUtils.IsDesignTime(Page) || FUseCacheFile)
 			{
-				if (File.Exists(physicalMoveFile))
+				if (File.Exists(physicalVideoFile))
 				{
 					try
 					{
-						File.Delete(physicalMoveFile);
+						File.Delete(physicalVideoFile);
 					}
 					catch
 					{
-						bUseMemory = true;
+						error = true;
 					}
 				}
 			}
-			if(bUseMemory == false)
+			if(error == false)
 			{
 				// This also runs when neither design time nor UseCacheFile is set, so
-				// physicalMoveFile must already be assigned by SetUrlAndFileName.
-				FileStream fs = File.Create(physicalMoveFile);
+				// physicalVideoFile must already be assigned by SetUrlAndFileName.
+				FileStream fs = File.Create(physicalVideoFile);
 				try
 				{
 					int len = byteBlobData.Length;
@@ -384,10 +384,10 @@ namespace Elrevia.Data.Web
 					Type ColType;
 					object data = IColumnLink.DBDataSource.GetColumnValue(Page, IColumnLink.TableName, IColumnLink.ColumnName, out ColType);
 					if (data == null)
-						SoundUrl = "";
+						VideoUrl = "";
 					else if (ColType == Type.GetType("System.String"))
 					{
-						SoundUrl = Convert.ToString(data);
+						VideoUrl = Convert.ToString(data);
 					}
 					else
 					{
@@ -423,7 +423,7 @@ namespace Elrevia.Data.Web
 								Page.Session["Snd_" + ID] = dataBlob;
 								// Points back to this page. OnPreRender then answers that request
 								// with the bytes stored under "Snd_" + ID.
-								SoundUrl = Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + ID;
+								VideoUrl = Page.Request.Url.Scheme + "://" + Page.Request.Url.Authority + Page.Request.Url.AbsolutePath + "?elreviaimageid=" + ID;
 							}
 						}
 					}
@@ -464,7 +464,7 @@ namespace Elrevia.Data.Web
 			// Outside design time this does nothing, so runtime files are removed only by
 			// DeleteTempFiles and SetUrlAndFileName.
 			if (ClassUtils.IsDesignTime(Page))
-				DeleteFile(physicalMoveFile);
+				DeleteFile(physicalVideoFile);
 		}
 
 		private void DeleteTempFiles()
@@ -508,9 +508,9 @@ namespace Elrevia.Data.Web
 				// Apply the style attribute to the panel
 				ClassUtils.AddStyleToWebControl(FPanel,Style);
 				FPanel.RenderBeginTag(textWrite);
-				// SoundUrl is HTML-encoded so a URL taken from the database can't break out of the
+				// VideoUrl is HTML-encoded so a URL taken from the database can't break out of the
 				// attribute.
-				textWrite.Write("<image dynsrc=\""+HttpUtility.HtmlEncode(SoundUrl)+"\"" + sLoops + sClipStart + width + height + sAltText + "></image>");
+				textWrite.Write("<image dynsrc=\""+HttpUtility.HtmlEncode(VideoUrl)+"\"" + sLoops + sClipStart + width + height + sAltText + "></image>");
 				FPanel.RenderEndTag(textWrite);
 				return str.ToString();
 			}
